@@ -137,7 +137,7 @@ namespace Obnevio.WebAccess.WebStorage
                 using (IDbCommand cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = "insert into \"" + tablePrefix + "Messages\" "
-                        + "(\"QueueName\", \"Body\", \"MessageTime\") "
+                        + "(\"QueueName\", \"MessageBody\", \"DateTime\") "
                         + "values (@queueName, @body, @messageTime)";
 
                     for (int i = 0; i < newQueue.Count; )
@@ -238,7 +238,7 @@ namespace Obnevio.WebAccess.WebStorage
         Timer msgCheckTimer;
         public CloudMessaging()
         {
-            deleter = new MessageDeleter(MakeConnection);
+            deleter = new MessageDeleter(MakeConnection, TablePrefix);
             deleter.OnError += (err) =>
             {
                 if (OnError != null)
@@ -381,9 +381,9 @@ namespace Obnevio.WebAccess.WebStorage
                 inClause = "(" + inClause + ")";
                 cmd.CommandText = sql + inClause;
 
+                List<CloudMessage> result = new List<CloudMessage>();
                 using (IDataReader reader = cmd.ExecuteReader())
                 {
-                    List<CloudMessage> result = new List<CloudMessage>();
                     while (reader.Read())
                     {
                         int messageId = (int)reader[0];
@@ -400,12 +400,12 @@ namespace Obnevio.WebAccess.WebStorage
 
                         result.Add(msg);
                     }
-
-                    // Every row read is deleted at once, including rows whose queue has no
-                    // handler, since those are dropped when dispatching.
-                    DeleteMessages(result.Select(msg => msg.MessageId).ToArray(), conn);
-                    return result;
                 }
+
+                // Every row read is deleted once the reader is closed, including rows whose queue
+                // has no handler, since those are dropped when dispatching.
+                DeleteMessages(result.Select(msg => msg.MessageId).ToArray(), conn);
+                return result;
             }
         }
 
@@ -432,7 +432,7 @@ namespace Obnevio.WebAccess.WebStorage
                     ++i;
                 }
                 
-                cmd.CommandText = sql + inClause;
+                cmd.CommandText = sql + "(" + inClause + ")";
                 cmd.ExecuteNonQuery();
             }
         }

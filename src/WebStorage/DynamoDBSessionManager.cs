@@ -82,7 +82,7 @@ namespace Obnevio.WebAccess.WebStorage
 			// We'll grab the sessions that haven't timed out yet
 			using (DynamoDBTable storageTable = DynamoDBConnectionPool.GetTable(WebStorageUtil.GetRawTableName(WebStorageTable.Storage)))
 			{
-				using (PerformanceLogger logger = new PerformanceLogger(false, PersistentBase.GetCurrentMethodName()))
+				using (PerformanceLogger logger = new PerformanceLogger(false, GetCurrentMethodName()))
                 {
                     // Get/Query sessions that are not expired i.e. current
                     var queryConfig = new QueryOperationConfig()
@@ -112,7 +112,7 @@ namespace Obnevio.WebAccess.WebStorage
 
             using (DynamoDBTable storageTable = DynamoDBConnectionPool.GetTable(WebStorageUtil.GetRawTableName(WebStorageTable.Storage)))
             {
-                using (PerformanceLogger logger = new PerformanceLogger(false, PersistentBase.GetCurrentMethodName()))
+                using (PerformanceLogger logger = new PerformanceLogger(false, GetCurrentMethodName()))
                 {
                     // Also get sessions from the SessionPings table
                     QueryFilter pingsFilter = new QueryFilter("PK", QueryOperator.Equal, WebStorageUtil.GetSessionPingsTableKey());
@@ -175,7 +175,7 @@ namespace Obnevio.WebAccess.WebStorage
             // Get all expired sessions
             using (DynamoDBTable storageTable = DynamoDBConnectionPool.GetTable(WebStorageUtil.GetRawTableName(WebStorageTable.Storage)))
             {
-                using (PerformanceLogger logger = new PerformanceLogger(false, PersistentBase.GetCurrentMethodName()))
+                using (PerformanceLogger logger = new PerformanceLogger(false, GetCurrentMethodName()))
                 {
                     var queryConfig = new QueryOperationConfig()
                     {
@@ -300,7 +300,7 @@ namespace Obnevio.WebAccess.WebStorage
          */
         public void UpdateSessionTimeouts()
         {
-            DynamoDBSessionManager.StorageEvents.MessageOccurred(LogLevel.Informational, "DynamoDB: UpdateSessionTimeouts");
+            StorageEvents.MessageOccurred(LogLevel.Informational, "DynamoDB: UpdateSessionTimeouts");
 
             // Load DynamoDB config, if needed
             WebStorageUtil.GetDynamoDBConfigSettings();
@@ -314,7 +314,7 @@ namespace Obnevio.WebAccess.WebStorage
                 //take items from the slqueue and ping the session timeout table with ttl
                 foreach (KeyValuePair<string, DateTime> requests in updates)
                 {
-                    DynamoDBSessionManager.StorageEvents.MessageOccurred(LogLevel.Debug, "DynamoDB: UpdateSessionTimeouts pinging {0}", PersistentBase.SafeSessionId(requests.Key));
+                    StorageEvents.MessageOccurred(LogLevel.Debug, "DynamoDB: UpdateSessionTimeouts pinging {0}", PersistentBase.SafeSessionId(requests.Key));
 
                     Document pingSession = new Document();
                     pingSession["PK"] = WebStorageUtil.GetSessionsTableKey();
@@ -348,7 +348,7 @@ namespace Obnevio.WebAccess.WebStorage
                     // Attempt a conditional update to /Sessions/Sessions
                     if (storageTable.GetTable().TryUpdateItem(pingSession, putConfig))
                     {
-                        DynamoDBSessionManager.StorageEvents.MessageOccurred(LogLevel.Debug, "DynamoDB: UpdateSessionTimeouts pinged {0}", PersistentBase.SafeSessionId(requests.Key));
+                        StorageEvents.MessageOccurred(LogLevel.Debug, "DynamoDB: UpdateSessionTimeouts pinged {0}", PersistentBase.SafeSessionId(requests.Key));
 
                         // Optimization: If we successfully pinged /Storage/Sessions, then we 
                         // know it was still active, so we want to make sure the session is not 
@@ -363,7 +363,7 @@ namespace Obnevio.WebAccess.WebStorage
                     }
                     else
                     {
-                        DynamoDBSessionManager.StorageEvents.MessageOccurred(LogLevel.Debug, "DynamoDB: UpdateSessionTimeouts adding {0} to pings table", PersistentBase.SafeSessionId(requests.Key));
+                        StorageEvents.MessageOccurred(LogLevel.Debug, "DynamoDB: UpdateSessionTimeouts adding {0} to pings table", PersistentBase.SafeSessionId(requests.Key));
 
                         // The ConditionalExpression failed, which means we tried to ping 
                         // a session that had already expired. This likely means the client 
@@ -388,7 +388,7 @@ namespace Obnevio.WebAccess.WebStorage
                 }
             }
 
-            DynamoDBSessionManager.StorageEvents.MessageOccurred(LogLevel.Informational, "DynamoDB: UpdateSessionTimeouts pinged {0} sessions", updates.Count);
+            StorageEvents.MessageOccurred(LogLevel.Informational, "DynamoDB: UpdateSessionTimeouts pinged {0} sessions", updates.Count);
         }
 
 
@@ -464,7 +464,7 @@ namespace Obnevio.WebAccess.WebStorage
          */
         public void ExpireSession(string sessionId)
         {
-            DynamoDBSessionManager.StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: Expiring session {0}", PersistentBase.SafeSessionId(sessionId)));
+            StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: Expiring session {0}", PersistentBase.SafeSessionId(sessionId)));
 
             // Failing to write the expired record must not stop SessionEnded from running, so the
             // two steps are guarded separately.
@@ -491,7 +491,7 @@ namespace Obnevio.WebAccess.WebStorage
             }
             catch (Exception e)
             {
-                DynamoDBSessionManager.StorageEvents.ExceptionOccurred(e);
+                StorageEvents.ExceptionOccurred(e);
             }
 
             try
@@ -500,7 +500,7 @@ namespace Obnevio.WebAccess.WebStorage
             }
             catch (Exception e)
             {
-                DynamoDBSessionManager.StorageEvents.ExceptionOccurred(e);
+                StorageEvents.ExceptionOccurred(e);
             }
         }
 
@@ -515,7 +515,7 @@ namespace Obnevio.WebAccess.WebStorage
          */
         public void UnExpireSession(string sessionId)
         {
-			DynamoDBSessionManager.StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: UnExpireSession {0}", PersistentBase.SafeSessionId(sessionId)));
+			StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: UnExpireSession {0}", PersistentBase.SafeSessionId(sessionId)));
 
 			using (DynamoDBTable storageTable = DynamoDBConnectionPool.GetTable(WebStorageUtil.GetRawTableName(WebStorageTable.Storage)))
             {
@@ -537,7 +537,7 @@ namespace Obnevio.WebAccess.WebStorage
 				// way.
 				bool deleted = storageTable.GetTable().TryDeleteItem(removeDoc, deleteConfig);
 
-				DynamoDBSessionManager.StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: UnExpireSession {0} (deleted: {1})", PersistentBase.SafeSessionId(sessionId), deleted?"true":"false"));
+				StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: UnExpireSession {0} (deleted: {1})", PersistentBase.SafeSessionId(sessionId), deleted?"true":"false"));
 
 				storageTable.GetTable().DeleteItem(removeDoc);
 

@@ -1,4 +1,3 @@
-using Obnevio.StorageCenter.Core;
 using System;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;

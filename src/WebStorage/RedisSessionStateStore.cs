@@ -124,11 +124,11 @@ namespace Obnevio.WebAccess.WebStorage
 
             //Use configuration -> 14 Day default.
             var expireTime = TimeSpan.FromDays(14);
-            // A zero or negative setting keeps the 14-day default. The setting's value is passed
-            // to TimeSpan.FromDays, so a value of 2 gives a 2-day expiration.
+            // A zero or negative setting keeps the 14-day default. ItemExpirationDays is read as
+            // hours (days x 24), so ItemExpirationDays=2 gives a 2-day expiration.
             if (_config.ItemExpirationHours > 0)
             {
-                expireTime = TimeSpan.FromDays(_config.ItemExpirationHours);
+                expireTime = TimeSpan.FromHours(_config.ItemExpirationHours);
             }
             WebStorageUtil.SetItemExpiration(expireTime);
         }

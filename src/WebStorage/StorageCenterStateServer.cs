@@ -176,5 +176,31 @@ namespace Obnevio.WebAccess.WebStorage
                 TimeoutSpan = WebStorageUtil.GetTimeExpireTimeSpan(),
             });
         }
+
+        private System.Collections.Concurrent.ConcurrentDictionary<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>> queues = new System.Collections.Concurrent.ConcurrentDictionary<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>>();
+
+        /// <summary>
+        /// The queue lives in this process on this instance, as the DynamoDB servers keep it
+        /// without SQS.
+        /// </summary>
+        public Common.IWebStorageQueue<Web.Util.LongPollMessage> GetLongPollMessageQueue()
+        {
+            return new Common.InProcMessageQueue<Web.Util.LongPollMessage>(this.queues.GetOrAdd("LongPollMessageQueue", unused => new Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>()));
+        }
+
+        public object SerializeMessageQueue(Common.IWebStorageQueue<Web.Util.LongPollMessage> queue)
+        {
+            return ((Common.InProcMessageQueue<Web.Util.LongPollMessage>)queue).longPoll;
+        }
+
+        public void SetSerializedMessageQueue(object serializedQueue)
+        {
+            this.queues["LongPollMessageQueue"] = (Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>)serializedQueue;
+        }
+
+        public DataType Deserialize<DataType>(byte[] data)
+        {
+            return SerializationWrapper.Deserialize<DataType>(data);
+        }
     }
 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
-using Web.Util.Security;
 
 namespace Obnevio.WebAccess.WebStorage
 {
