@@ -338,6 +338,11 @@ namespace Obnevio.WebAccess.WebStorage
             locked = false;
             actionFlags = SessionStateActions.None;
 
+            // Mono's session module asks for the store before it has made an id for a new
+            // session; no record means it creates one.
+            if (sessionId == null)
+                return null;
+
             bool foundRecord = false;
             bool deleteData = false;
 
