@@ -39,7 +39,11 @@ export WEBSTORAGE_POSTGRES="Host=127.0.0.1;Username=webstorage;Password=webstora
 dotnet build src/WebStorage.csproj -nologo -v q
 
 status=0
+log=$(mktemp)
 for project in tests/*/*.csproj; do
-    dotnet test "$project" -nologo -v q || status=1
+    dotnet test "$project" -nologo -v q 2>&1 | grep -v "warning " | tee -a "$log" || status=1
 done
+count() { grep -o "$1: *[0-9]*" "$log" | awk '{s+=$2} END{print s+0}'; }
+echo "$(count Passed) passed, $(count Failed) failed"
+rm -f "$log"
 exit $status
