@@ -80,7 +80,7 @@ namespace Obnevio.WebAccess.Common
         public Message ReceiveLatest(int waitTime)
         {
             waitTime = Math.Min(20, Math.Max(0, waitTime));
-            ReceiveMessageRequest req = new ReceiveMessageRequest(queueUrl) { WaitTimeSeconds = waitTime };
+            ReceiveMessageRequest req = new ReceiveMessageRequest(queueUrl) { WaitTimeSeconds = waitTime, MaxNumberOfMessages = 10 };
             req.MessageAttributeNames = new List<string>();
             req.MessageAttributeNames.Add("TaskGuid");
             req.MessageAttributeNames.Add("MessageNumber");
