@@ -67,7 +67,7 @@ namespace Obnevio.WebAccess.Common
                     {
                         var messages = receivedMessages.ToList();
                         receivedMessages.Clear();
-                        tcs.SetResult(messages);
+                        tcs.TrySetResult(messages);
                         if (timer != null)
                         {
                             timer.Dispose();
@@ -76,7 +76,7 @@ namespace Obnevio.WebAccess.Common
                     }
                     else if (--loops <= 0)
                     {
-                        tcs.SetResult(new Message[] { });
+                        tcs.TrySetResult(new Message[] { });
                         if (timer != null)
                         {
                             timer.Dispose();
@@ -88,7 +88,7 @@ namespace Obnevio.WebAccess.Common
 
             token.Register(() =>
             {
-                tcs.SetCanceled();
+                tcs.TrySetCanceled();
 
                 if (timer != null)
                 {
