@@ -5,7 +5,11 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 started=()
-cleanup() { for pid in "${started[@]}"; do kill "$pid" 2>/dev/null || true; done; }
+started_pg=0
+cleanup() {
+    for pid in "${started[@]}"; do kill "$pid" 2>/dev/null || true; done
+    [ $started_pg = 1 ] && pg_ctlcluster 15 main stop || true
+}
 trap cleanup EXIT
 wait_port() { for _ in $(seq 60); do (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0; sleep 0.5; done; echo "port $1 did not open" >&2; return 1; }
 
@@ -28,7 +32,7 @@ done
 
 # PostgreSQL with a role and database for the message queue
 if ! (echo > /dev/tcp/127.0.0.1/5432) 2>/dev/null; then
-    pg_ctlcluster 15 main start
+    pg_ctlcluster 15 main start; started_pg=1
     wait_port 5432
 fi
 su postgres -c "psql -q -c \"CREATE ROLE webstorage LOGIN PASSWORD 'webstorage'\"" 2>/dev/null || true
