@@ -112,6 +112,34 @@ namespace Obnevio.WebAccess.WebStorage
         }
 
         /// <summary>
+        /// Runs one storage call under a PerformanceLogger for the session; a failure is reported
+        /// as critical and rethrown.
+        /// </summary>
+        protected static T LoggedCall<T>(string sessionId, string methodName, string message, Func<T> call)
+        {
+            try
+            {
+                using (PerformanceLogger logger = new PerformanceLogger(true, methodName))
+                {
+                    logger.SetSessionId(sessionId);
+                    logger.AddMessage(logger.GetStorageMessage("{0}", SanitizeString(sessionId, message)));
+                    return call();
+                }
+            }
+            catch (Exception e)
+            {
+                // EVENT VH62-RTX - Unhandled Exception in Web Server
+                StorageEvents.CriticalExceptionOccurred(e);
+                throw;
+            }
+        }
+
+        protected static void LoggedCall(string sessionId, string methodName, string message, Action call)
+        {
+            LoggedCall(sessionId, methodName, message, () => { call(); return 0; });
+        }
+
+        /// <summary>
         /// Times the span from construction to Dispose and, when enabled, emits a debug message and
         /// a performance event.
         /// </summary>

@@ -1,4 +1,3 @@
-using System;
 using StackExchange.Redis;
 
 namespace Obnevio.WebAccess.WebStorage
@@ -34,25 +33,11 @@ namespace Obnevio.WebAccess.WebStorage
         /// </summary>
         internal static byte[] ReadBytes(string sessionId, string key)
         {
-            try
+            return LoggedCall(sessionId, "RedisStorageCell.ReadBytes", "Key: " + key, () =>
             {
-                using (PerformanceLogger profilingLogger = new PerformanceLogger(true, "RedisStorageCell.ReadBytes"))
-                {
-                    profilingLogger.SetSessionId(sessionId);
-                    RedisValue serializedValue = RedisStateServer.GetClient().StringGet(key);
-                    byte[] result = null;
-                    if (serializedValue.HasValue && serializedValue != (RedisValue)"null")
-                        result = (byte[])serializedValue;
-                    profilingLogger.AddMessage(profilingLogger.GetStorageMessage("Key: {0}, retrieved {1} b", SanitizeString(sessionId, key), result != null ? result.Length : 0));
-                    return result;
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+                RedisValue serializedValue = RedisStateServer.GetClient().StringGet(key);
+                return serializedValue.HasValue && serializedValue != (RedisValue)"null" ? (byte[])serializedValue : null;
+            });
         }
 
         /// <summary>
@@ -60,22 +45,11 @@ namespace Obnevio.WebAccess.WebStorage
         /// </summary>
         internal static void WriteBytes(string sessionId, string key, byte[] serializedValue)
         {
-            try
+            LoggedCall(sessionId, "RedisStorageCell.WriteBytes", "Key: " + key, () =>
             {
-                using (PerformanceLogger profilingLogger = new PerformanceLogger(true, "RedisStorageCell.WriteBytes"))
-                {
-                    profilingLogger.SetSessionId(sessionId);
-                    RedisCleanupManager.AddObjectExpiration(key);
-                    RedisStateServer.GetClient().StringSet(key, serializedValue != null ? (RedisValue)serializedValue : (RedisValue)"null");
-                    profilingLogger.AddMessage(profilingLogger.GetStorageMessage("Key: {0}, writing {1} b", SanitizeString(sessionId, key), serializedValue != null ? serializedValue.Length : 0));
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+                RedisCleanupManager.AddObjectExpiration(key);
+                RedisStateServer.GetClient().StringSet(key, serializedValue != null ? (RedisValue)serializedValue : (RedisValue)"null");
+            });
         }
 
         public DataType Read()

@@ -22,23 +22,12 @@ namespace Obnevio.WebAccess.WebStorage
 
         private T Run<T>(Func<IDatabase, T> action, string methodName, bool write = false)
         {
-            try
+            return LoggedCall(SessionId, GetCurrentMethodName(methodName), "Name: " + SetName, () =>
             {
-                using (PerformanceLogger profilingLogger = new PerformanceLogger(true, GetCurrentMethodName(methodName)))
-                {
-                    profilingLogger.SetSessionId(SessionId);
-                    if (write)
-                        RedisCleanupManager.AddObjectExpiration(SetName);
-                    profilingLogger.AddMessage(profilingLogger.GetStorageMessage("Name: {0}", SanitizeString(SessionId, SetName)));
-                    return action(RedisStateServer.GetClient());
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+                if (write)
+                    RedisCleanupManager.AddObjectExpiration(SetName);
+                return action(RedisStateServer.GetClient());
+            });
         }
 
         private List<string> Members()

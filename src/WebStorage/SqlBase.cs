@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 
@@ -12,23 +11,11 @@ namespace Obnevio.WebAccess.WebStorage
     /// </summary>
     internal class SqlBase : PersistentBase
     {
-        public SqlBase()
-        {
-        }
-
         protected static SqlConnection OpenConnection()
         {
             var connection = new SqlConnection(WebStorageUtil.GetSqlConnectionString());
-            try
-            {
-                connection.Open();
-                return connection;
-            }
-            catch
-            {
-                connection.Dispose();
-                throw;
-            }
+            connection.Open();
+            return connection;
         }
 
         /// <summary>
@@ -46,17 +33,7 @@ namespace Obnevio.WebAccess.WebStorage
         /// </summary>
         internal List<T> ExecuteSimpleReader<T>(string sql, string[] paramNames, params object[] values)
         {
-            var result = new List<T>();
-            using (SqlConnection connection = OpenConnection())
-            using (SqlCommand command = CreateCommand(connection, sql, paramNames, values))
-            using (SqlDataReader reader = command.ExecuteReader())
-            {
-                while (reader.Read())
-                {
-                    result.Add(reader.IsDBNull(0) ? default(T) : (T)reader.GetValue(0));
-                }
-            }
-            return result;
+            return ExecuteReader(sql, paramNames, values).ConvertAll(row => row[0] == null ? default(T) : (T)row[0]);
         }
 
         /// <summary>
@@ -97,16 +74,15 @@ namespace Obnevio.WebAccess.WebStorage
         }
 
         /// <summary>
-        /// Reads the Objects row that SqlStorageCell and SqlPersistedObject share for a key;
-        /// false when there is no row. A row can hold a NULL value, returned as null bytes.
+        /// Reads the Objects row that SqlStorageCell and SqlPersistedObject share for a key; null
+        /// when there is no row or it holds a null value.
         /// </summary>
-        protected bool ReadObjectRow(string sessionId, string objKey, out byte[] bytes)
+        protected byte[] ReadObjectRow(string sessionId, string objKey)
         {
             string sql = "SELECT ObjValue FROM " + WebStorageUtil.GetRawTableName(WebStorageTable.Objects)
                 + " WHERE SessionId=@sessionId AND ObjKey=@objKey";
             var rows = ExecuteSimpleReader<byte[]>(sql, new string[] { "sessionId", "objKey" }, sessionId, objKey);
-            bytes = rows.Count > 0 ? rows[0] : null;
-            return rows.Count > 0;
+            return rows.Count > 0 ? rows[0] : null;
         }
 
         protected void WriteObjectRow(string sessionId, string objKey, byte[] bytes)
@@ -122,42 +98,10 @@ namespace Obnevio.WebAccess.WebStorage
 
         private static SqlCommand CreateCommand(SqlConnection connection, string sql, string[] paramNames, object[] values)
         {
-            if (paramNames == null)
-                paramNames = new string[0];
-            if (values == null)
-                values = new object[0];
-            if (paramNames.Length != values.Length)
-                throw new ArgumentException(string.Format("{0} parameter names but {1} values", paramNames.Length, values.Length));
-
             var command = new SqlCommand(sql, connection);
             for (int i = 0; i < paramNames.Length; i++)
             {
-                string name = "@" + paramNames[i];
-                object value = values[i];
-                SqlParameter parameter;
-
-                if (value is byte[])
-                {
-                    parameter = new SqlParameter(name, SqlDbType.VarBinary, -1) { Value = value };
-                }
-                else if (value is SqlBinary)
-                {
-                    var binary = (SqlBinary)value;
-                    parameter = new SqlParameter(name, SqlDbType.VarBinary, -1) { Value = binary.IsNull ? (object)DBNull.Value : binary.Value };
-                }
-                else if (value is string)
-                {
-                    // A fixed declared size keeps one cached plan per statement instead of one per
-                    // string length.
-                    var text = (string)value;
-                    parameter = new SqlParameter(name, SqlDbType.NVarChar, text.Length > 4000 ? -1 : 4000) { Value = text };
-                }
-                else
-                {
-                    parameter = new SqlParameter(name, value ?? DBNull.Value);
-                }
-
-                command.Parameters.Add(parameter);
+                command.Parameters.Add(new SqlParameter("@" + paramNames[i], values[i] ?? DBNull.Value));
             }
             return command;
         }

@@ -1,5 +1,3 @@
-using System;
-
 namespace Obnevio.WebAccess.WebStorage
 {
     /// <summary>
@@ -34,58 +32,22 @@ namespace Obnevio.WebAccess.WebStorage
 
         public void Load()
         {
-            try
-            {
-                using (PerformanceLogger pl = new PerformanceLogger(true, GetCurrentMethodName()))
-                {
-                    pl.SetSessionId(SessionID);
-
-                    byte[] bytes;
-                    ReadObjectRow(m_sessionId, m_key, out bytes);
-                    this.Value = SerializationWrapper.Deserialize<DataType>(bytes);
-
-                    // Never null after a load, so a missing row compares as empty bytes in Persist.
-                    m_lastVal = bytes != null ? bytes : new byte[0];
-                    pl.AddMessage(pl.GetStorageMessage("Key: {0}, retrieved {1} b", m_key, m_lastVal.Length));
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+            // Never null after a load, so a missing row compares as empty bytes in Persist.
+            m_lastVal = LoggedCall(m_sessionId, GetCurrentMethodName(), "Key: " + m_key, () => ReadObjectRow(m_sessionId, m_key)) ?? new byte[0];
+            this.Value = SerializationWrapper.Deserialize<DataType>(m_lastVal);
         }
 
+        /// <summary>
+        /// Writes only when the serialized value differs from the one last loaded or written.
+        /// </summary>
         public void Persist()
         {
-            try
-            {
-                byte[] newVal = Serialize(Value);
-                int oldBytes = m_lastVal != null ? m_lastVal.Length : 0;
-                if (m_lastVal != null && !ArraysDiffer(m_lastVal, newVal))
-                {
-                    StorageEvents.MessageOccurred(LogLevel.Debug, "{0}", GetStorageMessage("No change, not saving ({0} b). Key: {1}", oldBytes, m_key));
-                    return;
-                }
+            byte[] newVal = Serialize(Value);
+            if (m_lastVal != null && !ArraysDiffer(m_lastVal, newVal))
+                return;
 
-                using (PerformanceLogger pl = new PerformanceLogger(true, GetCurrentMethodName()))
-                {
-                    pl.SetSessionId(SessionID);
-                    WriteObjectRow(m_sessionId, m_key, newVal);
-                    pl.AddMessage(pl.GetStorageMessage("Key: {0}, writing {1} b (was {2} b)", m_key, newVal != null ? newVal.Length : 0, oldBytes));
-
-                    // Updated only after a successful write, so a failed write is retried by the
-                    // next Persist.
-                    m_lastVal = newVal != null ? newVal : new byte[0];
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+            LoggedCall(m_sessionId, GetCurrentMethodName(), "Key: " + m_key, () => WriteObjectRow(m_sessionId, m_key, newVal));
+            m_lastVal = newVal ?? new byte[0];
         }
     }
 }

@@ -1,5 +1,3 @@
-using System;
-
 namespace Obnevio.WebAccess.WebStorage
 {
     /// <summary>
@@ -22,49 +20,14 @@ namespace Obnevio.WebAccess.WebStorage
 
         public DataType Read()
         {
-            try
-            {
-                using (PerformanceLogger logger = new PerformanceLogger(true, GetCurrentMethodName()))
-                {
-                    logger.SetSessionId(m_SessionID);
-
-                    byte[] bytes;
-                    if (!ReadObjectRow(m_SessionID, m_Name, out bytes))
-                    {
-                        logger.AddMessage(logger.GetStorageMessage("Key: {0}, empty", m_Name));
-                        return default(DataType);
-                    }
-
-                    logger.AddMessage(logger.GetStorageMessage("Key: {0}, retrieved {1} b", m_Name, bytes != null ? bytes.Length : 0));
-                    return SerializationWrapper.Deserialize<DataType>(bytes);
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+            return LoggedCall(m_SessionID, GetCurrentMethodName(), "Key: " + m_Name,
+                () => SerializationWrapper.Deserialize<DataType>(ReadObjectRow(m_SessionID, m_Name)));
         }
 
         public void Write(DataType data)
         {
-            try
-            {
-                byte[] bytes = Serialize<DataType>(data);
-                using (PerformanceLogger logger = new PerformanceLogger(true, GetCurrentMethodName()))
-                {
-                    logger.SetSessionId(m_SessionID);
-                    WriteObjectRow(m_SessionID, m_Name, bytes);
-                    logger.AddMessage(logger.GetStorageMessage("Key: {0}, writing {1} b", m_Name, bytes != null ? bytes.Length : 0));
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+            LoggedCall(m_SessionID, GetCurrentMethodName(), "Key: " + m_Name,
+                () => WriteObjectRow(m_SessionID, m_Name, Serialize<DataType>(data)));
         }
     }
 }

@@ -28,114 +28,39 @@ namespace Obnevio.WebAccess.WebStorage
         private const string DictionaryFilter = " WHERE SessionId=@sessionId AND DictionaryName=@dictName";
         private static readonly string[] KeyParams = new string[] { "sessionId", "dictName", "objKey" };
         private static readonly string[] DictionaryParams = new string[] { "sessionId", "dictName" };
+        private static readonly string[] ValueParams = new string[] { "sessionId", "dictName", "objKey", "objValue" };
+
+        private T Run<T>(string methodName, string key, Func<T> call)
+        {
+            return LoggedCall(SessionId, GetCurrentMethodName(methodName), "Name: " + DictionaryName + ", Key: " + key, call);
+        }
 
         #region IDictionary members
         public void Add(string key, DataType value)
         {
-            if (key == null)
-                throw new ArgumentNullException("key");
-
-            try
-            {
-                byte[] serializedValue = Serialize<DataType>(value);
-                using (PerformanceLogger profilingLogger = new PerformanceLogger(true, GetCurrentMethodName()))
-                {
-                    profilingLogger.SetSessionId(SessionId);
-
-                    // The locking hints make the existence check and the insert one step, so of
-                    // two concurrent Adds of the same key exactly one inserts.
-                    string sql = "INSERT INTO " + TableName + " (SessionId, DictionaryName, ObjKey, ObjValue)"
-                        + " SELECT @sessionId, @dictName, @objKey, @objValue"
-                        + " WHERE NOT EXISTS (SELECT 1 FROM " + TableName + " WITH (UPDLOCK, HOLDLOCK)" + KeyFilter + ")";
-                    int inserted = ExecuteNonQuery(sql, new string[] { "sessionId", "dictName", "objKey", "objValue" },
-                        SessionId, DictionaryName, key, BinaryValue(serializedValue));
-                    if (inserted == 0)
-                    {
-                        throw new ArgumentException("An element with the same key already exists in the Dictionary<TKey, TValue>");
-                    }
-
-                    int serializedValueLength = serializedValue != null ? serializedValue.Length : 0;
-                    profilingLogger.AddMessage(profilingLogger.GetStorageMessage("Name: {0}, Key: {1}, writing {2} b", DictionaryName, key, serializedValueLength));
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+            // The locking hints make the existence check and the insert one step, so of two
+            // concurrent Adds of the same key exactly one inserts.
+            string sql = "INSERT INTO " + TableName + " (SessionId, DictionaryName, ObjKey, ObjValue)"
+                + " SELECT @sessionId, @dictName, @objKey, @objValue"
+                + " WHERE NOT EXISTS (SELECT 1 FROM " + TableName + " WITH (UPDLOCK, HOLDLOCK)" + KeyFilter + ")";
+            int inserted = Run(nameof(Add), key, () => ExecuteNonQuery(sql, ValueParams, SessionId, DictionaryName, key, BinaryValue(Serialize<DataType>(value))));
+            if (inserted == 0)
+                throw new ArgumentException("An element with the same key already exists in the Dictionary<TKey, TValue>");
         }
 
         public bool ContainsKey(string key)
         {
-            if (key == null)
-                throw new ArgumentNullException("key");
-
-            try
-            {
-                using (PerformanceLogger profilingLogger = new PerformanceLogger(true, GetCurrentMethodName()))
-                {
-                    profilingLogger.SetSessionId(SessionId);
-                    string sql = "SELECT COUNT(*) FROM " + TableName + KeyFilter;
-                    bool contains = ExecuteSimpleReader<int>(sql, KeyParams, SessionId, DictionaryName, key)[0] > 0;
-                    profilingLogger.AddMessage(profilingLogger.GetStorageMessage("{0}. Name: {1}, key: {2}", contains, DictionaryName, key));
-                    return contains;
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+            return Run(nameof(ContainsKey), key, () => ExecuteSimpleReader<int>("SELECT COUNT(*) FROM " + TableName + KeyFilter, KeyParams, SessionId, DictionaryName, key)[0] > 0);
         }
 
         public ICollection<string> Keys
         {
-            get
-            {
-                try
-                {
-                    using (PerformanceLogger profilingLogger = new PerformanceLogger(true, GetCurrentMethodName()))
-                    {
-                        profilingLogger.SetSessionId(SessionId);
-                        string sql = "SELECT ObjKey FROM " + TableName + DictionaryFilter;
-                        List<string> keys = ExecuteSimpleReader<string>(sql, DictionaryParams, SessionId, DictionaryName);
-                        profilingLogger.AddMessage(profilingLogger.GetStorageMessage("Contains {0} keys, Name: {1}", keys.Count, DictionaryName));
-                        return keys;
-                    }
-                }
-                catch (Exception e)
-                {
-                    // EVENT VH62-RTX - Unhandled Exception in Web Server
-                    StorageEvents.CriticalExceptionOccurred(e);
-                    throw;
-                }
-            }
+            get { return Run(nameof(Keys), null, () => ExecuteSimpleReader<string>("SELECT ObjKey FROM " + TableName + DictionaryFilter, DictionaryParams, SessionId, DictionaryName)); }
         }
 
         public bool Remove(string key)
         {
-            if (key == null)
-                throw new ArgumentNullException("key");
-
-            try
-            {
-                using (PerformanceLogger profilingLogger = new PerformanceLogger(true, GetCurrentMethodName()))
-                {
-                    profilingLogger.SetSessionId(SessionId);
-                    string sql = "DELETE FROM " + TableName + KeyFilter;
-                    bool removed = ExecuteNonQuery(sql, KeyParams, SessionId, DictionaryName, key) > 0;
-                    profilingLogger.AddMessage(profilingLogger.GetStorageMessage("{0}. Name: {1}, key: {2}", removed ? "Deleted" : "False", DictionaryName, key));
-                    return removed;
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+            return Run(nameof(Remove), key, () => ExecuteNonQuery("DELETE FROM " + TableName + KeyFilter, KeyParams, SessionId, DictionaryName, key) > 0);
         }
 
         /// <summary>
@@ -144,62 +69,17 @@ namespace Obnevio.WebAccess.WebStorage
         /// </summary>
         public bool TryGetValue(string key, out DataType value)
         {
-            if (key == null)
-                throw new ArgumentNullException("key");
-
-            try
-            {
-                using (PerformanceLogger profilingLogger = new PerformanceLogger(true, GetCurrentMethodName()))
-                {
-                    profilingLogger.SetSessionId(SessionId);
-                    byte[] serializedValue;
-                    if (!ReadValue(key, out serializedValue))
-                    {
-                        profilingLogger.AddMessage(profilingLogger.GetStorageMessage("False, Name: {0}, Key: {1}", DictionaryName, key));
-                        value = default(DataType);
-                        return false;
-                    }
-
-                    int resultLength = serializedValue != null ? serializedValue.Length : 0;
-                    profilingLogger.AddMessage(profilingLogger.GetStorageMessage("True, Name: {0}, Key: {1}, retrieved {2} b", DictionaryName, key, resultLength));
-                    value = SerializationWrapper.Deserialize<DataType>(serializedValue);
-                    return true;
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+            List<byte[]> rows = Run(nameof(TryGetValue), key, () => ExecuteSimpleReader<byte[]>("SELECT ObjValue FROM " + TableName + KeyFilter, KeyParams, SessionId, DictionaryName, key));
+            value = rows.Count > 0 ? SerializationWrapper.Deserialize<DataType>(rows[0]) : default(DataType);
+            return rows.Count > 0;
         }
 
         public ICollection<DataType> Values
         {
             get
             {
-                try
-                {
-                    using (PerformanceLogger profilingLogger = new PerformanceLogger(true, GetCurrentMethodName()))
-                    {
-                        profilingLogger.SetSessionId(SessionId);
-                        string sql = "SELECT ObjValue FROM " + TableName + DictionaryFilter;
-                        List<byte[]> rows = ExecuteSimpleReader<byte[]>(sql, DictionaryParams, SessionId, DictionaryName);
-                        var result = new List<DataType>(rows.Count);
-                        foreach (byte[] serializedValue in rows)
-                        {
-                            result.Add(SerializationWrapper.Deserialize<DataType>(serializedValue));
-                        }
-                        profilingLogger.AddMessage(profilingLogger.GetStorageMessage("Contains {0} values, Name: {1}", result.Count, DictionaryName));
-                        return result;
-                    }
-                }
-                catch (Exception e)
-                {
-                    // EVENT VH62-RTX - Unhandled Exception in Web Server
-                    StorageEvents.CriticalExceptionOccurred(e);
-                    throw;
-                }
+                List<byte[]> rows = Run(nameof(Values), null, () => ExecuteSimpleReader<byte[]>("SELECT ObjValue FROM " + TableName + DictionaryFilter, DictionaryParams, SessionId, DictionaryName));
+                return rows.ConvertAll(SerializationWrapper.Deserialize<DataType>);
             }
         }
 
@@ -210,66 +90,20 @@ namespace Obnevio.WebAccess.WebStorage
         {
             get
             {
-                if (key == null)
-                    throw new ArgumentNullException("key");
-
-                try
-                {
-                    using (PerformanceLogger profilingLogger = new PerformanceLogger(true, GetCurrentMethodName()))
-                    {
-                        profilingLogger.SetSessionId(SessionId);
-                        byte[] serializedValue;
-                        if (!ReadValue(key, out serializedValue))
-                        {
-                            profilingLogger.AddMessage(profilingLogger.GetStorageMessage("Key not found. Name: {0}, Key: {1}", DictionaryName, key));
-                            throw new KeyNotFoundException(string.Format("Key not found: {0}", key));
-                        }
-
-                        int resultLength = serializedValue != null ? serializedValue.Length : 0;
-                        profilingLogger.AddMessage(profilingLogger.GetStorageMessage("True, Name: {0}, Key: {1}, retrieved {2} b", DictionaryName, key, resultLength));
-                        return SerializationWrapper.Deserialize<DataType>(serializedValue);
-                    }
-                }
-                catch (Exception e)
-                {
-                    // A missing key is an expected outcome for callers, so it is not reported.
-                    if (e is KeyNotFoundException == false)
-                    {
-                        // EVENT VH62-RTX - Unhandled Exception in Web Server
-                        StorageEvents.CriticalExceptionOccurred(e);
-                    }
-                    throw;
-                }
+                DataType value;
+                if (!TryGetValue(key, out value))
+                    throw new KeyNotFoundException(string.Format("Key not found: {0}", key));
+                return value;
             }
             set
             {
-                if (key == null)
-                    throw new ArgumentNullException("key");
-
-                try
-                {
-                    byte[] serializedValue = Serialize<DataType>(value);
-                    using (PerformanceLogger profilingLogger = new PerformanceLogger(true, GetCurrentMethodName()))
-                    {
-                        profilingLogger.SetSessionId(SessionId);
-                        string sql = "MERGE INTO " + TableName + " WITH (HOLDLOCK) AS target"
-                            + " USING (SELECT @sessionId AS SessionId, @dictName AS DictionaryName, @objKey AS ObjKey) AS source"
-                            + " ON target.SessionId = source.SessionId AND target.DictionaryName = source.DictionaryName AND target.ObjKey = source.ObjKey"
-                            + " WHEN MATCHED THEN UPDATE SET ObjValue = @objValue"
-                            + " WHEN NOT MATCHED THEN INSERT (SessionId, DictionaryName, ObjKey, ObjValue)"
-                            + " VALUES (source.SessionId, source.DictionaryName, source.ObjKey, @objValue);";
-                        ExecuteNonQuery(sql, new string[] { "sessionId", "dictName", "objKey", "objValue" },
-                            SessionId, DictionaryName, key, BinaryValue(serializedValue));
-                        int serializedValueLength = serializedValue != null ? serializedValue.Length : 0;
-                        profilingLogger.AddMessage(profilingLogger.GetStorageMessage("Name: {0}, Key: {1}, writing {2} b", DictionaryName, key, serializedValueLength));
-                    }
-                }
-                catch (Exception e)
-                {
-                    // EVENT VH62-RTX - Unhandled Exception in Web Server
-                    StorageEvents.CriticalExceptionOccurred(e);
-                    throw;
-                }
+                string sql = "MERGE INTO " + TableName + " WITH (HOLDLOCK) AS target"
+                    + " USING (SELECT @sessionId AS SessionId, @dictName AS DictionaryName, @objKey AS ObjKey) AS source"
+                    + " ON target.SessionId = source.SessionId AND target.DictionaryName = source.DictionaryName AND target.ObjKey = source.ObjKey"
+                    + " WHEN MATCHED THEN UPDATE SET ObjValue = @objValue"
+                    + " WHEN NOT MATCHED THEN INSERT (SessionId, DictionaryName, ObjKey, ObjValue)"
+                    + " VALUES (source.SessionId, source.DictionaryName, source.ObjKey, @objValue);";
+                Run("set_Item", key, () => ExecuteNonQuery(sql, ValueParams, SessionId, DictionaryName, key, BinaryValue(Serialize<DataType>(value))));
             }
         }
         #endregion
@@ -285,22 +119,7 @@ namespace Obnevio.WebAccess.WebStorage
         /// </summary>
         public void Clear()
         {
-            try
-            {
-                using (PerformanceLogger profilingLogger = new PerformanceLogger(true, GetCurrentMethodName()))
-                {
-                    profilingLogger.SetSessionId(SessionId);
-                    string sql = "DELETE FROM " + TableName + DictionaryFilter;
-                    int deleted = ExecuteNonQuery(sql, DictionaryParams, SessionId, DictionaryName);
-                    profilingLogger.AddMessage(profilingLogger.GetStorageMessage("Name: {0}, deleted {1}", DictionaryName, deleted));
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+            Run(nameof(Clear), null, () => ExecuteNonQuery("DELETE FROM " + TableName + DictionaryFilter, DictionaryParams, SessionId, DictionaryName));
         }
 
         public bool Contains(KeyValuePair<string, DataType> item)
@@ -310,52 +129,17 @@ namespace Obnevio.WebAccess.WebStorage
 
         public void CopyTo(KeyValuePair<string, DataType>[] array, int arrayIndex)
         {
-            if (array == null)
-                throw new ArgumentNullException();
-
-            if (arrayIndex < 0 || arrayIndex > array.Length)
-                throw new ArgumentOutOfRangeException();
-
-            var items = GetValues();
-            if (array.Length - arrayIndex < items.Count)
-                throw new ArgumentOutOfRangeException();
-
-            for (int i = 0; i < items.Count; i++)
-            {
-                array[arrayIndex++] = items[i];
-            }
+            GetValues().CopyTo(array, arrayIndex);
         }
 
         public int Count
         {
-            get
-            {
-                try
-                {
-                    using (PerformanceLogger profilingLogger = new PerformanceLogger(true, GetCurrentMethodName()))
-                    {
-                        profilingLogger.SetSessionId(SessionId);
-                        string sql = "SELECT COUNT(*) FROM " + TableName + DictionaryFilter;
-                        int count = ExecuteSimpleReader<int>(sql, DictionaryParams, SessionId, DictionaryName)[0];
-                        profilingLogger.AddMessage(profilingLogger.GetStorageMessage("Name: {0}, {1} values", DictionaryName, count));
-                        return count;
-                    }
-                }
-                catch (Exception e)
-                {
-                    // EVENT VH62-RTX - Unhandled Exception in Web Server
-                    StorageEvents.CriticalExceptionOccurred(e);
-                    throw;
-                }
-            }
+            get { return Run(nameof(Count), null, () => ExecuteSimpleReader<int>("SELECT COUNT(*) FROM " + TableName + DictionaryFilter, DictionaryParams, SessionId, DictionaryName)[0]); }
         }
 
         public bool IsReadOnly
         {
-            get
-            {
-                return false;
-            }
+            get { return false; }
         }
 
         public bool Remove(KeyValuePair<string, DataType> item)
@@ -364,51 +148,16 @@ namespace Obnevio.WebAccess.WebStorage
         }
 
         /// <summary>
-        /// False when the key has no row; a row with a NULL value gives true and null bytes.
-        /// </summary>
-        private bool ReadValue(string key, out byte[] serializedValue)
-        {
-            string sql = "SELECT ObjValue FROM " + TableName + KeyFilter;
-            List<byte[]> rows = ExecuteSimpleReader<byte[]>(sql, KeyParams, SessionId, DictionaryName, key);
-            serializedValue = rows.Count > 0 ? rows[0] : null;
-            return rows.Count > 0;
-        }
-
-        /// <summary>
         /// A key/value snapshot from one query; both the enumerator and CopyTo use it.
         /// </summary>
         private List<KeyValuePair<string, DataType>> GetValues()
         {
-            try
-            {
-                using (PerformanceLogger profilingLogger = new PerformanceLogger(true, GetCurrentMethodName()))
-                {
-                    profilingLogger.SetSessionId(SessionId);
-                    string sql = "SELECT ObjKey, ObjValue FROM " + TableName + DictionaryFilter;
-                    List<object[]> rows = ExecuteReader(sql, DictionaryParams, SessionId, DictionaryName);
-                    var result = new List<KeyValuePair<string, DataType>>(rows.Count);
-                    foreach (object[] row in rows)
-                    {
-                        DataType value = SerializationWrapper.Deserialize<DataType>((byte[])row[1]);
-                        result.Add(new KeyValuePair<string, DataType>((string)row[0], value));
-                    }
-                    profilingLogger.AddMessage(profilingLogger.GetStorageMessage("Name: {0}, {1} values", DictionaryName, result.Count));
-                    return result;
-                }
-            }
-            catch (Exception e)
-            {
-                // EVENT VH62-RTX - Unhandled Exception in Web Server
-                StorageEvents.CriticalExceptionOccurred(e);
-                throw;
-            }
+            List<object[]> rows = Run(nameof(GetValues), null, () => ExecuteReader("SELECT ObjKey, ObjValue FROM " + TableName + DictionaryFilter, DictionaryParams, SessionId, DictionaryName));
+            return rows.ConvertAll(row => new KeyValuePair<string, DataType>((string)row[0], SerializationWrapper.Deserialize<DataType>((byte[])row[1])));
         }
         #endregion
 
         #region IEnumerable members
-        /// <summary>
-        /// Enumerates a snapshot, so changing the dictionary while looping is safe.
-        /// </summary>
         public IEnumerator<KeyValuePair<string, DataType>> GetEnumerator()
         {
             return GetValues().GetEnumerator();
