@@ -4,7 +4,7 @@ namespace Obnevio.WebAccess.WebStorage
 {
     /// <summary>
     /// A cell stored as one Redis string; Read and Write go to the server each time. Cells and
-    /// persisted objects of the same name share one key.
+    /// persisted objects of the same name share one key; names are taken without regard to case.
     /// </summary>
     internal class RedisStorageCell<DataType> : PersistentBase, IStorageCell<DataType>
     {
@@ -25,7 +25,7 @@ namespace Obnevio.WebAccess.WebStorage
         /// </summary>
         internal static string GetKey(string sessionId, string name)
         {
-            return WebStorageUtil.GetApplicationName() + ":" + sessionId + ":Object:" + name;
+            return WebStorageUtil.GetApplicationName() + ":" + sessionId + ":Object:" + name.ToLower();
         }
 
         /// <summary>

@@ -58,7 +58,7 @@ namespace Redis.Tests
         {
             string id = NewSession();
             IStateServer server = WebStorageUtil.GetWebStorage(id);
-            server.SetStorage("cell", "value");
+            server.SetStorage("Cell", "value");
             server.GetDictionary<int>("dict").Add("k", 3);
             server.GetSet("set").Add("a");
 
@@ -79,7 +79,7 @@ namespace Redis.Tests
         {
             string id = NewSession();
             WebStorageModule.NoteWorkerThreadInit(id, "test", "1");
-            WebStorageUtil.GetWebStorage(id).GetPersistedObject<int>("count").Value = 5;
+            WebStorageUtil.GetWebStorage(id).GetPersistedObject<int>("Count").Value = 5;
             WebStorageModule.NoteWorkerThreadEnd();
 
             Assert.Equal(5, WebStorageUtil.GetWebStorage(id).GetPersistedObject<int>("count").Value);
