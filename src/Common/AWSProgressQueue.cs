@@ -94,9 +94,11 @@ namespace Obnevio.WebAccess.Common
             string latestMessageBuf = null;
             long highestMessageNumber = 0;
             JavaScriptSerializer serializer = new JavaScriptSerializer();            
+            List<Amazon.SQS.Model.Message> received;
             do
             {
-                client.ReceiveMessage(req).Messages.ForEach(msg =>
+                received = client.ReceiveMessage(req).Messages;
+                received.ForEach(msg =>
                 {
                     // Messages of other tasks are neither kept nor deleted here, so they go back
                     // to the queue for their own receiver.
@@ -123,7 +125,10 @@ namespace Obnevio.WebAccess.Common
                     client.DeleteMessageBatchAsync(new DeleteMessageBatchRequest(queueUrl, entriesToDelete.Values.ToList()));
                 }
 
-            } while (latestMessageBuf == null); // got other tasks' messages, so try it over again
+            } while (latestMessageBuf == null && received.Count > 0); // got other tasks' messages, so try it over again
+            // A wait that sees no update of this task gives the default value.
+            if (latestMessageBuf == null)
+                return default(Message);
             return (Message)SerializationWrapper.Deserialize<Message>(Convert.FromBase64String(latestMessageBuf)); 
         }
     }

@@ -89,8 +89,9 @@ namespace Obnevio.WebAccess.Common
 
             token.Register(() =>
             {
-                // Skips completing the task if the timer or the listener already did.
-                if (!tcs.Task.IsCompleted && !tcs.Task.IsFaulted)
+                // Skips completing the task if the timer or the listener already did; otherwise
+                // stops both, so messages sent later wait for the next receive.
+                if (cleanupOnce())
                 {
                     tcs.SetCanceled();
                 }

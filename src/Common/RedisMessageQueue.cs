@@ -66,11 +66,12 @@ namespace Obnevio.WebAccess.Common
                     if (receivedMessages.Count > 0)
                     {
                         var messages = receivedMessages.ToList();
-                        receivedMessages.Clear();
-                        tcs.TrySetResult(messages);
+                        // Kept for the next receive when this one was already canceled.
+                        if (tcs.TrySetResult(messages))
+                            receivedMessages.Clear();
                         if (timer != null)
                         {
-                            timer.Dispose();
+                            timer?.Dispose(); // a cancel may clear it since the check
                             timer = null;
                         }
                     }
@@ -79,12 +80,14 @@ namespace Obnevio.WebAccess.Common
                         tcs.TrySetResult(new Message[] { });
                         if (timer != null)
                         {
-                            timer.Dispose();
+                            timer?.Dispose(); // a cancel may clear it since the check
                             timer = null;
                         }
                     }
                 }
-            }, null, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(callbackSeconds));
+            }, null, Timeout.InfiniteTimeSpan, TimeSpan.FromSeconds(callbackSeconds));
+            // Started only once stored, so the tick that completes the task can dispose it.
+            timer.Change(TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(callbackSeconds));
 
             token.Register(() =>
             {
@@ -92,7 +95,7 @@ namespace Obnevio.WebAccess.Common
 
                 if (timer != null)
                 {
-                    timer.Dispose();
+                    timer?.Dispose(); // a tick may clear it since the check
                     timer = null;
                 }
             });

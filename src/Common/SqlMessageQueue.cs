@@ -41,35 +41,39 @@ namespace Obnevio.WebAccess.Common
                 // messages of every sender using it.
                 if (dict.Count > 0)
                 {
-                    var messages = dict.Values.ToList();
-                    dict.Clear();
-                    tcs.SetResult(messages);
+                    // Only the entries read are removed, so a message sent meanwhile waits for
+                    // the next receive.
+                    var entries = dict.ToList();
+                    entries.ForEach(entry => dict.Remove(entry.Key));
+                    tcs.TrySetResult(entries.Select(entry => entry.Value).ToList());
                     if (timer != null)
                     {
-                        timer.Dispose();
+                        timer?.Dispose(); // a cancel may clear it since the check
                         timer = null;
                     }
                 }
                 else if (--loops <= 0)
                 {
-                    tcs.SetResult(new Message[] { });
+                    tcs.TrySetResult(new Message[] { });
                     if (timer != null)
                     {
-                        timer.Dispose();
+                        timer?.Dispose(); // a cancel may clear it since the check
                         timer = null;
                     }
                 }
-            }, null, TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(5));
+            }, null, Timeout.InfiniteTimeSpan, TimeSpan.FromSeconds(5));
+            // Started only once stored, so the tick that completes the task can dispose it.
+            timer.Change(TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(5));
 
             // Cancellation finishes the task as canceled and stops polling before the wait runs
             // out.
             token.Register(() =>
             {
-                tcs.SetCanceled();
+                tcs.TrySetCanceled();
 
                 if (timer != null)
                 {
-                    timer.Dispose();
+                    timer?.Dispose(); // a tick may clear it since the check
                     timer = null;
                 }
             });

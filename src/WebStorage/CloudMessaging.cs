@@ -195,15 +195,26 @@ namespace Obnevio.WebAccess.WebStorage
         public Task<IEnumerable<LongPollMessage>> ReceiveMessages(int waitTime, CancellationToken token)
         {
             TaskCompletionSource<IEnumerable<LongPollMessage>> tcs = new TaskCompletionSource<IEnumerable<LongPollMessage>>();
-            // The handler runs once, on the first poll that finds rows for this queue; a canceled
-            // token is only checked at that moment.
-            cloudMessaging.RetrieveMessagesAsync(this.QueueName, messages =>
+            // The handler runs once, on the first poll that finds rows for this queue. After waitTime
+            // seconds, or once the token is canceled, it is unregistered and the task ends empty or
+            // canceled.
+            Action<LongPollMessage[]> handler = messages =>
             {
                 if (token.IsCancellationRequested)
                 {
-                    tcs.SetCanceled();
+                    tcs.TrySetCanceled();
                 }
-                else tcs.SetResult(messages);
+                else tcs.TrySetResult(messages);
+            };
+            cloudMessaging.RetrieveMessagesAsync(this.QueueName, handler);
+            Task.Delay(TimeSpan.FromSeconds(waitTime), token).ContinueWith(delay =>
+            {
+                cloudMessaging.StopRetrieving(this.QueueName, handler);
+                if (delay.IsCanceled)
+                {
+                    tcs.TrySetCanceled();
+                }
+                else tcs.TrySetResult(new LongPollMessage[] { });
             });
             return tcs.Task;
         }
@@ -310,6 +321,17 @@ namespace Obnevio.WebAccess.WebStorage
             };
         }
 
+        /// <summary>
+        /// Unregisters the handler if it is still the one waiting for the queue, so no later poll
+        /// reads rows for it.
+        /// </summary>
+        public void StopRetrieving(string queueName, Action<LongPollMessage[]> handler)
+        {
+            MessageRegistry reg;
+            if (registries.TryGetValue(queueName, out reg) && reg.ReceiveBodies == handler)
+                ((ICollection<KeyValuePair<string, MessageRegistry>>)registries).Remove(new KeyValuePair<string, MessageRegistry>(queueName, reg));
+        }
+
         public void SendMessage(string queueName, LongPollMessage msg)
         {
             inserter.EnqueueMessage(queueName, msg);
@@ -320,10 +342,15 @@ namespace Obnevio.WebAccess.WebStorage
         public void Dispose()
         {
             deleter.Dispose();
+            msgCheckTimer.Dispose();
         }
 
         private void TimerCallback(object unused)
         {
+            // Checked outside the try, so a callback that returns here leaves the flag to the run
+            // that set it.
+            if (callbackRunning)
+                return;
             try
             {
 
@@ -334,19 +361,16 @@ namespace Obnevio.WebAccess.WebStorage
                     msgCheckTimer.Change(Timeout.Infinite, Timeout.Infinite); // if the connection string wasn't configured, solves a problem with the singleton being initialized on the default session with no connection string
                     return;
                 }
-                if (callbackRunning)
-                    return;
-                // Nothing is read while no receiver waits, so buffered sends are not inserted
-                // either until someone registers.
-                if (registries.IsEmpty)
-                    return;
-
                 callbackRunning = true;
                 using (IDbConnection conn = MakeConnection())
                 {
                     // Inserts go first, so messages sent on this server can be read back in the
                     // same pass.
                     inserter.RunInsertJob(conn, TablePrefix);
+                    // Nothing is read while no receiver waits; buffered sends are inserted all the
+                    // same, for receivers on other servers.
+                    if (registries.IsEmpty)
+                        return;
                     var messages = ReadMessages(conn);
                     DispatchMessages(messages);
                 }

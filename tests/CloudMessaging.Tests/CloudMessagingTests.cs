@@ -32,7 +32,7 @@ namespace CloudMessagingTests
             CloudMessaging.ConnectionString = ConnectionString; // before the static CloudMessaging first polls
             string name = "pgqueue-" + Guid.NewGuid(), otherName = "pgqueue-" + Guid.NewGuid();
             var sender = new CloudSqlMessageQueue(name);
-            var pending = new CloudSqlMessageQueue(name).ReceiveMessages(30, CancellationToken.None);
+            var pending = new CloudSqlMessageQueue(name).ReceiveMessages(50, CancellationToken.None);
             sender.SendMessage(new LongPollMessage());
             sender.SendMessage(new LongPollMessage());
             new CloudSqlMessageQueue(otherName).SendMessage(new LongPollMessage());
@@ -42,6 +42,29 @@ namespace CloudMessagingTests
             Assert.Equal(new[] { typeof(LongPollMessage), typeof(LongPollMessage) }, pending.Result.Select(m => m.GetType()));
             Assert.Equal(0, DeleteRows(name));      // read rows are deleted
             Assert.Equal(1, DeleteRows(otherName)); // inserted, but not handed to this queue
+
+            // With no receiver waiting, the next poll still inserts what was sent.
+            new CloudSqlMessageQueue(otherName).SendMessage(new LongPollMessage());
+            int inserted = 0;
+            for (int i = 0; i < 30 && inserted == 0; i++, Thread.Sleep(500))
+                inserted = DeleteRows(otherName);
+            Assert.Equal(1, inserted);
+        }
+
+        [Fact]
+        public void ReceiveEndsAfterTheWaitOrWhenCanceled()
+        {
+            CloudMessaging.ConnectionString = ConnectionString;
+            var queue = new CloudSqlMessageQueue("pgqueue-" + Guid.NewGuid());
+            var empty = queue.ReceiveMessages(1, CancellationToken.None);
+            Assert.True(empty.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Empty(empty.Result);
+
+            var cancel = new CancellationTokenSource();
+            var canceled = queue.ReceiveMessages(60, cancel.Token);
+            cancel.Cancel();
+            Assert.True(canceled.ContinueWith(t => t.IsCanceled).Wait(TimeSpan.FromSeconds(10)));
+            Assert.True(canceled.IsCanceled);
         }
     }
 }

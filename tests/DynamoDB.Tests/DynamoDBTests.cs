@@ -247,6 +247,10 @@ namespace DynamoDB.Tests
                 sender.SendMessage(update);
 
             Assert.Equal("90%", new AwsProgressQueue<string>(sqs, id, task).ReceiveLatest(1));
+            // The kept newest update is invisible for a while, so the next wait ends with none.
+            var again = System.Threading.Tasks.Task.Run(() => new AwsProgressQueue<string>(sqs, id, task).ReceiveLatest(1));
+            Assert.True(again.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Null(again.Result);
             string url = sqs.GetQueueUrl("ProgressQueue-" + id).QueueUrl;
             var names = new List<string> { "ApproximateNumberOfMessages", "ApproximateNumberOfMessagesNotVisible" };
             for (int i = 0; i < 50 && sqs.GetQueueAttributes(url, names).ApproximateNumberOfMessagesNotVisible > 1; i++)

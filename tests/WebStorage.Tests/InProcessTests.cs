@@ -60,6 +60,14 @@ namespace WebStorage.Tests
             var received = queue.ReceiveMessages(30, CancellationToken.None).Result.Cast<TextMessage>();
             Assert.Equal(new[] { "one" }, received.Select(m => m.Text));
 
+            // A canceled receive leaves later messages to the next one.
+            var cancel = new CancellationTokenSource();
+            var canceled = queue.ReceiveMessages(30, cancel.Token);
+            cancel.Cancel();
+            queue.SendMessage(new TextMessage { Text = "kept" });
+            Assert.True(canceled.IsCanceled);
+            Assert.Equal(new[] { "kept" }, queue.ReceiveMessages(30, CancellationToken.None).Result.Cast<TextMessage>().Select(m => m.Text));
+
             IStateServer other = WebStorageUtil.GetWebStorage(NewSession());
             other.SetSerializedMessageQueue(server.SerializeMessageQueue(queue));
             var pending = queue.ReceiveMessages(30, CancellationToken.None);
