@@ -191,9 +191,9 @@ namespace Obnevio.WebAccess.WebStorage
         /// <summary>
         /// Takes the short Redis lock on the session id. It expires after 10 seconds, so a crashed
         /// holder cannot block a session forever. Returns false when another holder has the lock,
-        /// and the caller then skips its update.
+        /// unless wait is set: writers then wait for the holder's short read-modify-write to end.
         /// </summary>
-        private bool LockTake(string sessionId, string lockId)
+        private bool LockTake(string sessionId, string lockId, bool wait = false)
         {
             if (StorageEvents.IsMessageLoggingEnabled(LogLevel.Debug))
             {
@@ -201,6 +201,11 @@ namespace Obnevio.WebAccess.WebStorage
             }
             TimeSpan DEFAULT_LOCK_TIMEOUT = TimeSpan.FromSeconds(10);
             bool lockTaken = _redisClient.LockTake(sessionId, lockId, DEFAULT_LOCK_TIMEOUT);
+            while (wait && !lockTaken)
+            {
+                System.Threading.Thread.Sleep(10);
+                lockTaken = _redisClient.LockTake(sessionId, lockId, DEFAULT_LOCK_TIMEOUT);
+            }
             if (StorageEvents.IsMessageLoggingEnabled(LogLevel.Debug))
             {
                 LogInfo("RedisSessionStateStore::LockTake end (sessionId=" + SafeSessionId(sessionId) + " lockId=" + lockId + " retval=" + lockTaken.ToString() + ")");
@@ -349,7 +354,7 @@ namespace Obnevio.WebAccess.WebStorage
 			// Keep Dictionary instead of strongly typed object due to need for generic serialization by Json serializer
 			Dictionary<string, object> sessionProps = null;
 			// Non-exclusive reads never take the Redis lock. If the exclusive lock attempt fails,
-			// sessionProps stays null and the plain load below runs instead.
+			// sessionProps stays null and the load below reports the session as locked.
 			if (lockRecord && LockTake(sessionId, sessionId + "_lock"))
             {
                 try
@@ -388,12 +393,13 @@ namespace Obnevio.WebAccess.WebStorage
             }
 
 			// Reached by non-exclusive reads, by a failed lock attempt, or when the record is
-			// missing. For an exclusive read with no record, locked is set to true here, but it is
-			// reset below because foundRecord stays false.
+			// missing. An exclusive read gets locked set to true here, so ASP.NET asks again while
+			// another request holds the Redis lock; with no record it is reset below because
+			// foundRecord stays false.
 			if (sessionProps == null)
 			{
 				sessionProps = InternalLoadItem(sessionId);
-				if (sessionProps == null && lockRecord)
+				if (lockRecord)
 				{
 					locked = true;
 				}
@@ -513,14 +519,13 @@ namespace Obnevio.WebAccess.WebStorage
                 }
                 else
                 {
-                    if (LockTake(sessionId, sessionId + "_lock"))
+                    if (LockTake(sessionId, sessionId + "_lock", true))
                     {
                         try
                         {
                             var currentSessionProps = InternalLoadItem(sessionId);
                             // The save happens only if the caller still owns the request lock, or
-                            // if the record has vanished. A missing LockId key throws. If the
-                            // Redis lock cannot be taken, the update is dropped silently.
+                            // if the record has vanished. A missing LockId key throws.
                             if (currentSessionProps == null || currentSessionProps[ATTRIBUTE_LOCK_ID].ToString() == lockId.ToString())
                             {
                                 InternalSaveItem(sessionId, sessionProps);
@@ -560,7 +565,7 @@ namespace Obnevio.WebAccess.WebStorage
         {
             try
             {
-                if (LockTake(sessionId, sessionId + "_lock"))
+                if (LockTake(sessionId, sessionId + "_lock", true))
                 {
                     try
                     {
@@ -712,7 +717,7 @@ namespace Obnevio.WebAccess.WebStorage
         {
             try
             {
-                if (LockTake(sessionId, sessionId + "_lock"))
+                if (LockTake(sessionId, sessionId + "_lock", true))
 
                 {
                     try

@@ -176,5 +176,22 @@ namespace Redis.Tests
             Assert.Null(Get(id, false, out _, out _));
             Assert.Contains("Ended " + id, RecordingEvents.Calls);
         }
+
+        [Fact]
+        public void RedisLockHeldElsewhereReportsLockedAndDelaysTheSave()
+        {
+            string id = NewSession();
+            Store.CreateUninitializedItem(null, id, 20);
+            Db.LockTake(id, "other", TimeSpan.FromSeconds(1));
+            Assert.Null(Get(id, true, out bool locked, out _));
+            Assert.True(locked);
+            Db.LockRelease(id, "other");
+
+            SessionStateStoreData data = Get(id, true, out locked, out object lockId);
+            data.Items["k"] = "v";
+            Db.LockTake(id, "other", TimeSpan.FromSeconds(1));
+            Store.SetAndReleaseItemExclusive(null, id, data, lockId, false);
+            Assert.Equal("v", Get(id, false, out locked, out _).Items["k"]);
+        }
     }
 }
