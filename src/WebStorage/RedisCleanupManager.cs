@@ -61,7 +61,7 @@ namespace Obnevio.WebAccess.WebStorage
                             List<HashEntry> hashEntries = new List<HashEntry>();
                             foreach (KeyValuePair<string, DateTime> pair in pendingExpirationTasks)
                             {
-                                hashEntries.Add(new HashEntry(new RedisValue(pair.Key), new RedisValue(pair.Value.ToString(ISO8601DateFormat))));
+                                hashEntries.Add(new HashEntry(new RedisValue(pair.Key), new RedisValue(pair.Value.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture))));
                             }
 
                             RedisStateServer.GetClient().HashSet(WebStorageUtil.GetApplicationName() + ":ObjectExpirations", hashEntries.ToArray());

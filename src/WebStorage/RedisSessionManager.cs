@@ -163,7 +163,7 @@ namespace Obnevio.WebAccess.WebStorage
                     // The expiry is only ever moved later; an older ping never shortens a session.
                     if (ping.Value > sessionTimeoutAsDateTime)
                     {
-                        paramsDict["Expires"] = ping.Value.ToString(ISO8601DateFormat);
+                        paramsDict["Expires"] = ping.Value.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
                         string redisSessionDetails = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(paramsDict);
 
                         redisClient.HashSet(WebStorageUtil.GetApplicationName() + ":Sessions", ping.Key, redisSessionDetails);
@@ -281,7 +281,7 @@ namespace Obnevio.WebAccess.WebStorage
 
                 IDatabase redisClient = RedisStateServer.GetClient();
                 Dictionary<string, object> paramsDict = new Dictionary<string, object>();
-                paramsDict["Expired"] = DateTime.Now.ToString(ISO8601DateFormat);
+                paramsDict["Expired"] = DateTime.Now.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
                 if (sessionState != null)
                 {
                     paramsDict["SerializedSessionList"] = Convert.ToBase64String(sessionState);
@@ -359,7 +359,7 @@ namespace Obnevio.WebAccess.WebStorage
                 this.sessionSerializer.LogoutExpiredSession(sessionId);
 
                 Dictionary<string, object> paramsDict = new Dictionary<string, object>();
-                paramsDict["Expired"] = DateTime.Now.ToString(ISO8601DateFormat);
+                paramsDict["Expired"] = DateTime.Now.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
                 if (serializedRepositoryConnections != null)
                 {
                     paramsDict["SerializedSessionList"] = Convert.ToBase64String(serializedRepositoryConnections);

@@ -326,7 +326,7 @@ namespace Obnevio.WebAccess.WebStorage
         /// </summary>
         public static string ToISO8601Time(DateTime timestamp)
         {
-            return timestamp.ToString(ISO8601DateFormat);
+            return timestamp.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -381,7 +381,7 @@ namespace Obnevio.WebAccess.WebStorage
                         {
                             sessionProps[ATTRIBUTE_LOCK_ID] = lockId.ToString();
                             sessionProps[ATTRIBUTE_LOCKED] = true;
-                            sessionProps[ATTRIBUTE_LOCK_DATE] = DateTime.Now.ToString(ISO8601DateFormat);
+                            sessionProps[ATTRIBUTE_LOCK_DATE] = DateTime.Now.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
                             InternalSaveItem(sessionId, sessionProps);
                         }
                     }
@@ -504,8 +504,8 @@ namespace Obnevio.WebAccess.WebStorage
                 Dictionary<string, object> sessionProps = new Dictionary<string, object>();
                 sessionProps[ATTRIBUTE_LOCKED] = false;
                 sessionProps[ATTRIBUTE_LOCK_ID] = "";
-                sessionProps[ATTRIBUTE_LOCK_DATE] = DateTime.Now.ToString(ISO8601DateFormat);
-                sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat);
+                sessionProps[ATTRIBUTE_LOCK_DATE] = DateTime.Now.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
+                sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
                 sessionProps[ATTRIBUTE_FLAGS] = 0;
                 sessionProps[ATTRIBUTE_SESSION_ITEMS] = serializedItems;
 
@@ -513,7 +513,7 @@ namespace Obnevio.WebAccess.WebStorage
                 // other request can hold them yet.
                 if (newItem)
                 {
-                    sessionProps[ATTRIBUTE_CREATE_DATE] = DateTime.Now.ToString(ISO8601DateFormat);
+                    sessionProps[ATTRIBUTE_CREATE_DATE] = DateTime.Now.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
                     InternalSaveItem(sessionId, sessionProps);
                     WebStorageUtil.UnExpireSession(sessionId);
                 }
@@ -580,7 +580,7 @@ namespace Obnevio.WebAccess.WebStorage
 						sessionProps[ATTRIBUTE_LOCKED] = false;
 						// The expiry is renewed even when the lock id check then fails, but
 						// nothing is saved in that case.
-						sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat);
+						sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
 
 						if (sessionProps[ATTRIBUTE_LOCK_ID].ToString() == lockId.ToString())
                         {
@@ -667,8 +667,8 @@ namespace Obnevio.WebAccess.WebStorage
                 Dictionary<string, object> sessionProps = new Dictionary<string, object>();
                 sessionProps[ATTRIBUTE_LOCKED] = false;
                 sessionProps[ATTRIBUTE_LOCK_ID] = "";
-                sessionProps[ATTRIBUTE_CREATE_DATE] = DateTime.Now.ToString(ISO8601DateFormat);
-                sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat);
+                sessionProps[ATTRIBUTE_CREATE_DATE] = DateTime.Now.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
+                sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
                 // The InitializeItem flag makes the next GetItem return a fresh empty store
                 // instead of decoding items, since none are stored yet.
                 sessionProps[ATTRIBUTE_FLAGS] = (int)SessionStateActions.InitializeItem;
@@ -728,7 +728,7 @@ namespace Obnevio.WebAccess.WebStorage
                         {
                             sessionProps[ATTRIBUTE_LOCKED] = false;
                             sessionProps[ATTRIBUTE_LOCK_ID] = "";
-                            sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat);
+                            sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
 
                             InternalSaveItem(sessionId, sessionProps);
                         }

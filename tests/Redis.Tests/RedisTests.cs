@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Web.SessionState;
@@ -48,6 +49,10 @@ namespace Redis.Tests
             props["Expires"] = RedisSessionStateStore.ToISO8601Time(expires);
             Db.HashSet(App + ":Sessions", id, json.Serialize(props));
         }
+
+        /// <summary>Reads a stamp field of a session record as the library parses it.</summary>
+        static DateTime Stamp(string hash, string id, string field) => RedisSessionStateStore.ParseISO8601Timestamp(
+            (string)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>((string)Db.HashGet(App + hash, id))[field]);
 
         static SessionStateStoreData Get(string id, bool exclusive, out bool locked, out object lockId) => exclusive
             ? Store.GetItemExclusive(null, id, out locked, out _, out lockId, out _)
@@ -121,6 +126,26 @@ namespace Redis.Tests
             WebStorageUtil.CleanupExpiredSessions();
             Assert.Equal(0, WebStorageUtil.GetWebStorage(id).GetStorage<int>("cell").Read());
             Assert.Equal(2, WebStorageUtil.GetGlobalWebStorage().GetStorage<int>("cell").Read());
+        }
+
+        [Fact]
+        public void StampsAreWrittenInvariantUnderAnotherCalendar()
+        {
+            CultureInfo serverCulture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH"); // Buddhist calendar, 543 years ahead
+            try
+            {
+                string id = NewSession();
+                Store.CreateUninitializedItem(null, id, 20);
+                Assert.InRange(Stamp(":Sessions", id, "Expires"), DateTime.Now, DateTime.Now.AddHours(1));
+                SetExpires(id, DateTime.Now.AddMinutes(-1));
+                WebStorageUtil.ExpireSessions();
+                Assert.InRange(Stamp(":ExpiredSessions", id, "Expired"), DateTime.Now.AddHours(-1), DateTime.Now);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = serverCulture;
+            }
         }
 
         [Fact]
