@@ -353,24 +353,32 @@ namespace Obnevio.WebAccess.WebStorage
             foreach (RedisValue value in sessionsToRemove)
             {
                 string sessionId = (string)value;
-                // Connections are serialized before logout, while the session's state still
-                // exists.
-                byte[] serializedRepositoryConnections = this.sessionSerializer.GetSerializedRepositoryConnections(sessionId);
-                this.sessionSerializer.LogoutExpiredSession(sessionId);
-
-                Dictionary<string, object> paramsDict = new Dictionary<string, object>();
-                paramsDict["Expired"] = DateTime.Now.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
-                if (serializedRepositoryConnections != null)
+                // A failure for one session is reported and the others are still expired.
+                try
                 {
-                    paramsDict["SerializedSessionList"] = Convert.ToBase64String(serializedRepositoryConnections);
+                    // Connections are serialized before logout, while the session's state still
+                    // exists.
+                    byte[] serializedRepositoryConnections = this.sessionSerializer.GetSerializedRepositoryConnections(sessionId);
+                    this.sessionSerializer.LogoutExpiredSession(sessionId);
+
+                    Dictionary<string, object> paramsDict = new Dictionary<string, object>();
+                    paramsDict["Expired"] = DateTime.Now.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
+                    if (serializedRepositoryConnections != null)
+                    {
+                        paramsDict["SerializedSessionList"] = Convert.ToBase64String(serializedRepositoryConnections);
+                    }
+
+                    string redisValues = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(paramsDict);
+                    redisClient.HashSet(WebStorageUtil.GetApplicationName() + ":ExpiredSessions", sessionId, redisValues);
+
+                    this.sessionSerializer.SessionEnded(sessionId);
+                    RedisStateServer redisStateServer = new RedisStateServer(sessionId);
+                    redisStateServer.CleanupQueues();
                 }
-
-                string redisValues = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(paramsDict);
-                redisClient.HashSet(WebStorageUtil.GetApplicationName() + ":ExpiredSessions", sessionId, redisValues);
-
-                this.sessionSerializer.SessionEnded(sessionId);
-                RedisStateServer redisStateServer = new RedisStateServer(sessionId);
-                redisStateServer.CleanupQueues();
+                catch (Exception ex)
+                {
+                    StorageEvents.ExceptionOccurred(ex);
+                }
             }
 
             List<ExpiredSessionInfo> expiredSessionInfo = LookupExpiredSessions();
@@ -389,8 +397,15 @@ namespace Obnevio.WebAccess.WebStorage
                     // times per expired session.
                     if (info2.sessionEndCount < 3)
                     {
-                        this.sessionSerializer.SessionEnded(info.sessionId);
-                        this.sessionSerializer.LogoutSerializedSessions(info.serializedSessionObjects);
+                        try
+                        {
+                            this.sessionSerializer.SessionEnded(info.sessionId);
+                            this.sessionSerializer.LogoutSerializedSessions(info.serializedSessionObjects);
+                        }
+                        catch (Exception ex)
+                        {
+                            StorageEvents.ExceptionOccurred(ex);
+                        }
                         info2.sessionEndCount++;
                         info2.sessionLastEnded = DateTime.Now;
                         s_sessionEndedCounts[info.sessionId] = info2;

@@ -17,12 +17,21 @@ namespace Redis.Tests
     /// <summary>The host application's session events; records the calls it gets.</summary>
     public class RecordingEvents : IWebStorageSessionEvents
     {
-        public static readonly List<string> Calls = new List<string>();
+        public static readonly List<string> Calls = new List<string>(), Abandoned = new List<string>();
         public byte[] GetSerializedRepositoryConnections(string sessionId) => null;
         public void LogoutSerializedSessions(byte[] serializedSessionObjects) { }
-        public void LogoutExpiredSession(string sessionId) => Calls.Add("Logout " + sessionId);
+        public void LogoutExpiredSession(string sessionId)
+        {
+            if (sessionId.StartsWith("fail")) throw new InvalidOperationException("logout failed");
+            Calls.Add("Logout " + sessionId);
+        }
         public void SessionEnded(string sessionId) => Calls.Add("Ended " + sessionId);
-        public List<string> PopAbandonedSessions() => new List<string>();
+        public List<string> PopAbandonedSessions()
+        {
+            var popped = new List<string>(Abandoned);
+            Abandoned.Clear();
+            return popped;
+        }
     }
 
     public class RedisTests
@@ -126,6 +135,16 @@ namespace Redis.Tests
             WebStorageUtil.CleanupExpiredSessions();
             Assert.Equal(0, WebStorageUtil.GetWebStorage(id).GetStorage<int>("cell").Read());
             Assert.Equal(2, WebStorageUtil.GetGlobalWebStorage().GetStorage<int>("cell").Read());
+        }
+
+        [Fact]
+        public void ExpireSessionsEndsTheOthersWhenOneLogoutThrows()
+        {
+            string id = NewSession();
+            RecordingEvents.Abandoned.AddRange(new[] { "fail-" + NewSession(), id });
+            WebStorageUtil.ExpireSessions();
+            Assert.Contains("Ended " + id, RecordingEvents.Calls);
+            Assert.True(Db.HashExists(App + ":ExpiredSessions", id));
         }
 
         [Fact]
