@@ -102,7 +102,10 @@ namespace Obnevio.WebAccess.WebStorage
                 // The name is made unique by the GUID; the date prefix only groups names, e.g.
                 // "LongPoll-2024-01-31-<guid>".
                 queueName = "LongPoll-" + DateTime.Now.ToString("yyyy-MM-dd") + "-" + Guid.NewGuid().ToString();
-                queueNameCell.Write(queueName);
+                // Stored only if no other request of the session stored a name first; the stored
+                // name is read back, so all of the session's requests use the same queue.
+                RedisStorageCell<string>.WriteBytes(m_SessionID, ((RedisStorageCell<string>)queueNameCell).Key, PersistentBase.Serialize(queueName), When.NotExists);
+                queueName = queueNameCell.Read();
             }
             Common.IWebStorageQueue<Web.Util.LongPollMessage> queue;
             // The active-queue map is static and shared by all sessions, so lookup and insert

@@ -41,14 +41,15 @@ namespace Obnevio.WebAccess.WebStorage
         }
 
         /// <summary>
-        /// Null is stored as the marker "null", because Redis does not keep empty values.
+        /// Null is stored as the marker "null", because Redis does not keep empty values. With
+        /// When.NotExists an existing value is kept.
         /// </summary>
-        internal static void WriteBytes(string sessionId, string key, byte[] serializedValue)
+        internal static void WriteBytes(string sessionId, string key, byte[] serializedValue, When when = When.Always)
         {
             LoggedCall(sessionId, "RedisStorageCell.WriteBytes", "Key: " + key, () =>
             {
                 RedisCleanupManager.AddObjectExpiration(key);
-                RedisStateServer.GetClient().StringSet(key, serializedValue != null ? (RedisValue)serializedValue : (RedisValue)"null");
+                RedisStateServer.GetClient().StringSet(key, serializedValue != null ? (RedisValue)serializedValue : (RedisValue)"null", when: when);
             });
         }
 
