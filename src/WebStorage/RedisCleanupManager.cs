@@ -29,7 +29,11 @@ namespace Obnevio.WebAccess.WebStorage
         public static void AddObjectExpiration(string objectName)
         {
             // Repeated calls for the same object before a flush keep only the latest expiration.
-            pendingObjectExpirationTasks[objectName] = (DateTime)WebStorageUtil.GetItemExpirationAsDateTime();
+            // The flush loop's lock keeps this write out of the gap between its snapshot and clear.
+            lock (objectExpirationLock)
+            {
+                pendingObjectExpirationTasks[objectName] = (DateTime)WebStorageUtil.GetItemExpirationAsDateTime();
+            }
         }
 
         /// <summary>
