@@ -122,10 +122,11 @@ namespace Obnevio.WebAccess.WebStorage
 
         internal static void PerformanceEventOccurred(PerformanceEvent e)
         {
-            // The event is read twice, so a handler removed between the check and the call can
-            // cause a NullReferenceException.
-            if (OnPerformanceEvent != null)
-                OnPerformanceEvent(e);
+            // Copying the delegate first keeps a concurrent unsubscribe from turning it null
+            // between the check and the call.
+            var handler = OnPerformanceEvent;
+            if (handler != null)
+                handler(e);
         }
 
         /// <summary>
