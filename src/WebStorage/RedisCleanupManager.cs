@@ -29,7 +29,11 @@ namespace Obnevio.WebAccess.WebStorage
         public static void AddObjectExpiration(string objectName)
         {
             // Repeated calls for the same object before a flush keep only the latest expiration.
-            pendingObjectExpirationTasks[objectName] = (DateTime)WebStorageUtil.GetItemExpirationAsDateTime();
+            // The flush loop's lock keeps this write out of the gap between its snapshot and clear.
+            lock (objectExpirationLock)
+            {
+                pendingObjectExpirationTasks[objectName] = (DateTime)WebStorageUtil.GetItemExpirationAsDateTime();
+            }
         }
 
         /// <summary>
@@ -61,7 +65,7 @@ namespace Obnevio.WebAccess.WebStorage
                             List<HashEntry> hashEntries = new List<HashEntry>();
                             foreach (KeyValuePair<string, DateTime> pair in pendingExpirationTasks)
                             {
-                                hashEntries.Add(new HashEntry(new RedisValue(pair.Key), new RedisValue(pair.Value.ToString(ISO8601DateFormat))));
+                                hashEntries.Add(new HashEntry(new RedisValue(pair.Key), new RedisValue(pair.Value.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture))));
                             }
 
                             RedisStateServer.GetClient().HashSet(WebStorageUtil.GetApplicationName() + ":ObjectExpirations", hashEntries.ToArray());

@@ -191,9 +191,9 @@ namespace Obnevio.WebAccess.WebStorage
         /// <summary>
         /// Takes the short Redis lock on the session id. It expires after 10 seconds, so a crashed
         /// holder cannot block a session forever. Returns false when another holder has the lock,
-        /// and the caller then skips its update.
+        /// unless wait is set: writers then wait for the holder's short read-modify-write to end.
         /// </summary>
-        private bool LockTake(string sessionId, string lockId)
+        private bool LockTake(string sessionId, string lockId, bool wait = false)
         {
             if (StorageEvents.IsMessageLoggingEnabled(LogLevel.Debug))
             {
@@ -201,6 +201,11 @@ namespace Obnevio.WebAccess.WebStorage
             }
             TimeSpan DEFAULT_LOCK_TIMEOUT = TimeSpan.FromSeconds(10);
             bool lockTaken = _redisClient.LockTake(sessionId, lockId, DEFAULT_LOCK_TIMEOUT);
+            while (wait && !lockTaken)
+            {
+                System.Threading.Thread.Sleep(10);
+                lockTaken = _redisClient.LockTake(sessionId, lockId, DEFAULT_LOCK_TIMEOUT);
+            }
             if (StorageEvents.IsMessageLoggingEnabled(LogLevel.Debug))
             {
                 LogInfo("RedisSessionStateStore::LockTake end (sessionId=" + SafeSessionId(sessionId) + " lockId=" + lockId + " retval=" + lockTaken.ToString() + ")");
@@ -321,7 +326,7 @@ namespace Obnevio.WebAccess.WebStorage
         /// </summary>
         public static string ToISO8601Time(DateTime timestamp)
         {
-            return timestamp.ToString(ISO8601DateFormat);
+            return timestamp.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -349,7 +354,7 @@ namespace Obnevio.WebAccess.WebStorage
 			// Keep Dictionary instead of strongly typed object due to need for generic serialization by Json serializer
 			Dictionary<string, object> sessionProps = null;
 			// Non-exclusive reads never take the Redis lock. If the exclusive lock attempt fails,
-			// sessionProps stays null and the plain load below runs instead.
+			// sessionProps stays null and the load below reports the session as locked.
 			if (lockRecord && LockTake(sessionId, sessionId + "_lock"))
             {
                 try
@@ -376,7 +381,7 @@ namespace Obnevio.WebAccess.WebStorage
                         {
                             sessionProps[ATTRIBUTE_LOCK_ID] = lockId.ToString();
                             sessionProps[ATTRIBUTE_LOCKED] = true;
-                            sessionProps[ATTRIBUTE_LOCK_DATE] = DateTime.Now.ToString(ISO8601DateFormat);
+                            sessionProps[ATTRIBUTE_LOCK_DATE] = DateTime.Now.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
                             InternalSaveItem(sessionId, sessionProps);
                         }
                     }
@@ -388,12 +393,13 @@ namespace Obnevio.WebAccess.WebStorage
             }
 
 			// Reached by non-exclusive reads, by a failed lock attempt, or when the record is
-			// missing. For an exclusive read with no record, locked is set to true here, but it is
-			// reset below because foundRecord stays false.
+			// missing. An exclusive read gets locked set to true here, so ASP.NET asks again while
+			// another request holds the Redis lock; with no record it is reset below because
+			// foundRecord stays false.
 			if (sessionProps == null)
 			{
 				sessionProps = InternalLoadItem(sessionId);
-				if (sessionProps == null && lockRecord)
+				if (lockRecord)
 				{
 					locked = true;
 				}
@@ -498,8 +504,8 @@ namespace Obnevio.WebAccess.WebStorage
                 Dictionary<string, object> sessionProps = new Dictionary<string, object>();
                 sessionProps[ATTRIBUTE_LOCKED] = false;
                 sessionProps[ATTRIBUTE_LOCK_ID] = "";
-                sessionProps[ATTRIBUTE_LOCK_DATE] = DateTime.Now.ToString(ISO8601DateFormat);
-                sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat);
+                sessionProps[ATTRIBUTE_LOCK_DATE] = DateTime.Now.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
+                sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
                 sessionProps[ATTRIBUTE_FLAGS] = 0;
                 sessionProps[ATTRIBUTE_SESSION_ITEMS] = serializedItems;
 
@@ -507,20 +513,19 @@ namespace Obnevio.WebAccess.WebStorage
                 // other request can hold them yet.
                 if (newItem)
                 {
-                    sessionProps[ATTRIBUTE_CREATE_DATE] = DateTime.Now.ToString(ISO8601DateFormat);
+                    sessionProps[ATTRIBUTE_CREATE_DATE] = DateTime.Now.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
                     InternalSaveItem(sessionId, sessionProps);
                     WebStorageUtil.UnExpireSession(sessionId);
                 }
                 else
                 {
-                    if (LockTake(sessionId, sessionId + "_lock"))
+                    if (LockTake(sessionId, sessionId + "_lock", true))
                     {
                         try
                         {
                             var currentSessionProps = InternalLoadItem(sessionId);
                             // The save happens only if the caller still owns the request lock, or
-                            // if the record has vanished. A missing LockId key throws. If the
-                            // Redis lock cannot be taken, the update is dropped silently.
+                            // if the record has vanished. A missing LockId key throws.
                             if (currentSessionProps == null || currentSessionProps[ATTRIBUTE_LOCK_ID].ToString() == lockId.ToString())
                             {
                                 InternalSaveItem(sessionId, sessionProps);
@@ -560,7 +565,7 @@ namespace Obnevio.WebAccess.WebStorage
         {
             try
             {
-                if (LockTake(sessionId, sessionId + "_lock"))
+                if (LockTake(sessionId, sessionId + "_lock", true))
                 {
                     try
                     {
@@ -575,7 +580,7 @@ namespace Obnevio.WebAccess.WebStorage
 						sessionProps[ATTRIBUTE_LOCKED] = false;
 						// The expiry is renewed even when the lock id check then fails, but
 						// nothing is saved in that case.
-						sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat);
+						sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
 
 						if (sessionProps[ATTRIBUTE_LOCK_ID].ToString() == lockId.ToString())
                         {
@@ -662,8 +667,8 @@ namespace Obnevio.WebAccess.WebStorage
                 Dictionary<string, object> sessionProps = new Dictionary<string, object>();
                 sessionProps[ATTRIBUTE_LOCKED] = false;
                 sessionProps[ATTRIBUTE_LOCK_ID] = "";
-                sessionProps[ATTRIBUTE_CREATE_DATE] = DateTime.Now.ToString(ISO8601DateFormat);
-                sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat);
+                sessionProps[ATTRIBUTE_CREATE_DATE] = DateTime.Now.ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
+                sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
                 // The InitializeItem flag makes the next GetItem return a fresh empty store
                 // instead of decoding items, since none are stored yet.
                 sessionProps[ATTRIBUTE_FLAGS] = (int)SessionStateActions.InitializeItem;
@@ -712,7 +717,7 @@ namespace Obnevio.WebAccess.WebStorage
         {
             try
             {
-                if (LockTake(sessionId, sessionId + "_lock"))
+                if (LockTake(sessionId, sessionId + "_lock", true))
 
                 {
                     try
@@ -723,7 +728,7 @@ namespace Obnevio.WebAccess.WebStorage
                         {
                             sessionProps[ATTRIBUTE_LOCKED] = false;
                             sessionProps[ATTRIBUTE_LOCK_ID] = "";
-                            sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat);
+                            sessionProps[ATTRIBUTE_EXPIRES] = DateTime.Now.Add(_timeout).ToString(ISO8601DateFormat, CultureInfo.InvariantCulture);
 
                             InternalSaveItem(sessionId, sessionProps);
                         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Web.SessionState;
@@ -16,12 +17,21 @@ namespace Redis.Tests
     /// <summary>The host application's session events; records the calls it gets.</summary>
     public class RecordingEvents : IWebStorageSessionEvents
     {
-        public static readonly List<string> Calls = new List<string>();
+        public static readonly List<string> Calls = new List<string>(), Abandoned = new List<string>();
         public byte[] GetSerializedRepositoryConnections(string sessionId) => null;
         public void LogoutSerializedSessions(byte[] serializedSessionObjects) { }
-        public void LogoutExpiredSession(string sessionId) => Calls.Add("Logout " + sessionId);
+        public void LogoutExpiredSession(string sessionId)
+        {
+            if (sessionId.StartsWith("fail")) throw new InvalidOperationException("logout failed");
+            Calls.Add("Logout " + sessionId);
+        }
         public void SessionEnded(string sessionId) => Calls.Add("Ended " + sessionId);
-        public List<string> PopAbandonedSessions() => new List<string>();
+        public List<string> PopAbandonedSessions()
+        {
+            var popped = new List<string>(Abandoned);
+            Abandoned.Clear();
+            return popped;
+        }
     }
 
     public class RedisTests
@@ -48,6 +58,10 @@ namespace Redis.Tests
             props["Expires"] = RedisSessionStateStore.ToISO8601Time(expires);
             Db.HashSet(App + ":Sessions", id, json.Serialize(props));
         }
+
+        /// <summary>Reads a stamp field of a session record as the library parses it.</summary>
+        static DateTime Stamp(string hash, string id, string field) => RedisSessionStateStore.ParseISO8601Timestamp(
+            (string)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>((string)Db.HashGet(App + hash, id))[field]);
 
         static SessionStateStoreData Get(string id, bool exclusive, out bool locked, out object lockId) => exclusive
             ? Store.GetItemExclusive(null, id, out locked, out _, out lockId, out _)
@@ -124,6 +138,36 @@ namespace Redis.Tests
         }
 
         [Fact]
+        public void ExpireSessionsEndsTheOthersWhenOneLogoutThrows()
+        {
+            string id = NewSession();
+            RecordingEvents.Abandoned.AddRange(new[] { "fail-" + NewSession(), id });
+            WebStorageUtil.ExpireSessions();
+            Assert.Contains("Ended " + id, RecordingEvents.Calls);
+            Assert.True(Db.HashExists(App + ":ExpiredSessions", id));
+        }
+
+        [Fact]
+        public void StampsAreWrittenInvariantUnderAnotherCalendar()
+        {
+            CultureInfo serverCulture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH"); // Buddhist calendar, 543 years ahead
+            try
+            {
+                string id = NewSession();
+                Store.CreateUninitializedItem(null, id, 20);
+                Assert.InRange(Stamp(":Sessions", id, "Expires"), DateTime.Now, DateTime.Now.AddHours(1));
+                SetExpires(id, DateTime.Now.AddMinutes(-1));
+                WebStorageUtil.ExpireSessions();
+                Assert.InRange(Stamp(":ExpiredSessions", id, "Expired"), DateTime.Now.AddHours(-1), DateTime.Now);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = serverCulture;
+            }
+        }
+
+        [Fact]
         public void ExpireSessionAndUnExpireSession()
         {
             string id = NewSession();
@@ -175,6 +219,23 @@ namespace Redis.Tests
             Store.RemoveItem(null, id, lockId, data);
             Assert.Null(Get(id, false, out _, out _));
             Assert.Contains("Ended " + id, RecordingEvents.Calls);
+        }
+
+        [Fact]
+        public void RedisLockHeldElsewhereReportsLockedAndDelaysTheSave()
+        {
+            string id = NewSession();
+            Store.CreateUninitializedItem(null, id, 20);
+            Db.LockTake(id, "other", TimeSpan.FromSeconds(1));
+            Assert.Null(Get(id, true, out bool locked, out _));
+            Assert.True(locked);
+            Db.LockRelease(id, "other");
+
+            SessionStateStoreData data = Get(id, true, out locked, out object lockId);
+            data.Items["k"] = "v";
+            Db.LockTake(id, "other", TimeSpan.FromSeconds(1));
+            Store.SetAndReleaseItemExclusive(null, id, data, lockId, false);
+            Assert.Equal("v", Get(id, false, out locked, out _).Items["k"]);
         }
     }
 }
