@@ -92,9 +92,9 @@ namespace Obnevio.WebAccess.WebStorage
                                 // out shorter than written.
                                 for (int i = 2; i <= numItems; i++)
                                 {
-                                    // GetItem returns null for a missing chunk item, so
-                                    // TryGetValue would then throw a NullReferenceException.
-                                    if (conn.GetTable().GetItem(m_sessionId, m_key + "_" + i.ToString(), config).TryGetValue("ObjValue", out var val))
+                                    // GetItem returns null for a missing chunk item.
+                                    Document chunkDoc = conn.GetTable().GetItem(m_sessionId, m_key + "_" + i.ToString(), config);
+                                    if (chunkDoc != null && chunkDoc.TryGetValue("ObjValue", out var val))
                                     {
                                         resultList.Add((byte[])val);
                                     }

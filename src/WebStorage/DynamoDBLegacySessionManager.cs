@@ -720,36 +720,45 @@ namespace Obnevio.WebAccess.WebStorage
 
           foreach (string expiredSessionId in expiredTimeoutSessions)
           {
-            // The serialized connections are fetched before logout, presumably while they still
-            // exist.
-            byte[] serializedSessionObject = sessionSerializer.GetSerializedRepositoryConnections(expiredSessionId);
-
-            // It's ok if this gets called more than once
-            sessionSerializer.LogoutExpiredSession(expiredSessionId);
-
-            // Record the expiration (and any serialized objects)
-            Document putDoc = new Document();
-
-            putDoc["SessionId"] = expiredSessionId;
-            putDoc["Expired"] = DateTime.UtcNow;
-            putDoc["Application"] = WebStorageUtil.GetApplicationName();
-            putDoc["Expiration"] = WebStorageUtil.GetItemExpiration();
-            putDoc["Created"] = DateTime.UtcNow;
-
-
-            if (serializedSessionObject != null)
+            // A failure for one session is reported and the loop goes on, since the remaining
+            // sessions are already gone from Sessions and would otherwise be lost.
+            try
             {
-              putDoc["SerializedSessionList"] = serializedSessionObject;
+              // The serialized connections are fetched before logout, presumably while they still
+              // exist.
+              byte[] serializedSessionObject = sessionSerializer.GetSerializedRepositoryConnections(expiredSessionId);
+
+              // It's ok if this gets called more than once
+              sessionSerializer.LogoutExpiredSession(expiredSessionId);
+
+              // Record the expiration (and any serialized objects)
+              Document putDoc = new Document();
+
+              putDoc["SessionId"] = expiredSessionId;
+              putDoc["Expired"] = DateTime.UtcNow;
+              putDoc["Application"] = WebStorageUtil.GetApplicationName();
+              putDoc["Expiration"] = WebStorageUtil.GetItemExpiration();
+              putDoc["Created"] = DateTime.UtcNow;
+
+
+              if (serializedSessionObject != null)
+              {
+                putDoc["SerializedSessionList"] = serializedSessionObject;
+              }
+
+              expiredTable.GetTable().PutItem(putDoc);
+              Thread.Sleep(config._writeThrottleTime);
+
+              sessionSerializer.SessionEnded(expiredSessionId);
+
+              // Also remove from queue tables
+              DynamoDBLegacyStateServer oldMap = new DynamoDBLegacyStateServer(expiredSessionId);
+              oldMap.CleanupQueues();
             }
-
-            expiredTable.GetTable().PutItem(putDoc);
-            Thread.Sleep(config._writeThrottleTime);
-
-            sessionSerializer.SessionEnded(expiredSessionId);
-
-            // Also remove from queue tables
-            DynamoDBLegacyStateServer oldMap = new DynamoDBLegacyStateServer(expiredSessionId);
-            oldMap.CleanupQueues();
+            catch (Exception e)
+            {
+              StorageEvents.ExceptionOccurred(e);
+            }
           }
 
           // For other expired sessions, call SessionEnded/LogoutSerializedSessions (at most three times each)

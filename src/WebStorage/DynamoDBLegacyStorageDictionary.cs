@@ -157,9 +157,8 @@ namespace Obnevio.WebAccess.WebStorage
     }
 
     /// <summary>
-    /// A single Query call is made, so the list holds only the first page of results; larger
-    /// dictionaries come back cut short. Each call sends a new request, so no live view of the keys
-    /// is kept.
+    /// The Query is repeated from LastEvaluatedKey until every page is read. Each call sends new
+    /// requests, so no live view of the keys is kept.
     /// </summary>
     public ICollection<string> Keys
     {
@@ -182,13 +181,22 @@ namespace Obnevio.WebAccess.WebStorage
               ConsistentRead = this.EnforceConsistentRead
             };
 
-            var resp = conn.GetConnection().Query(request);
-            var results = new List<string>(resp.Items.Count);
-            foreach (var item in resp.Items)
+            var results = new List<string>();
+            Dictionary<string, AttributeValue> lastKey = null;
+            bool moreResults;
+            do
             {
-              var key = item["ObjKey"].S;
-              results.Add(key);
-            }
+              request.ExclusiveStartKey = lastKey;
+              var resp = conn.GetConnection().Query(request);
+              foreach (var item in resp.Items)
+              {
+                var key = item["ObjKey"].S;
+                results.Add(key);
+              }
+
+              lastKey = resp.LastEvaluatedKey;
+              moreResults = lastKey != null && lastKey.Count > 0;
+            } while (moreResults);
 
             logger.AddMessage(logger.GetStorageMessage("Contains {0} keys, Name: {1}", results.Count, SanitizeString(this.SessionId, DictionaryName)));
             return results;
@@ -283,8 +291,8 @@ namespace Obnevio.WebAccess.WebStorage
     }
 
     /// <summary>
-    /// Also limited to the first Query page. An item with no ObjValue adds the default value, so
-    /// the list length matches the key count.
+    /// Also reads every Query page. An item with no ObjValue adds the default value, so the list
+    /// length matches the key count.
     /// </summary>
     public ICollection<DataType> Values
     {
@@ -308,18 +316,27 @@ namespace Obnevio.WebAccess.WebStorage
               ConsistentRead = this.EnforceConsistentRead
             };
 
-            var resp = conn.GetConnection().Query(request);
-            var results = new List<DataType>(resp.Items.Count);
-            foreach (var item in resp.Items)
+            var results = new List<DataType>();
+            Dictionary<string, AttributeValue> lastKey = null;
+            bool moreResults;
+            do
             {
-              if (item.TryGetValue("ObjValue", out var val))
+              request.ExclusiveStartKey = lastKey;
+              var resp = conn.GetConnection().Query(request);
+              foreach (var item in resp.Items)
               {
-                var aItem = SerializationWrapper.Deserialize<DataType>(val.B);
-                results.Add(aItem);
+                if (item.TryGetValue("ObjValue", out var val))
+                {
+                  var aItem = SerializationWrapper.Deserialize<DataType>(val.B);
+                  results.Add(aItem);
+                }
+                else
+                  results.Add(default(DataType));
               }
-              else
-                results.Add(default(DataType));
-            }
+
+              lastKey = resp.LastEvaluatedKey;
+              moreResults = lastKey != null && lastKey.Count > 0;
+            } while (moreResults);
 
             logger.AddMessage(logger.GetStorageMessage("Contains {0} values, Name: {1}", results.Count, SanitizeString(this.SessionId, DictionaryName)));
             return results;
@@ -427,8 +444,7 @@ namespace Obnevio.WebAccess.WebStorage
     }
 
     /// <summary>
-    /// Deletes one item per key, each in its own request. Only keys from the first Query page are
-    /// removed.
+    /// Deletes one item per key, each in its own request.
     /// </summary>
     public void Clear()
     {
@@ -496,16 +512,26 @@ namespace Obnevio.WebAccess.WebStorage
                                   {
                                     { "DictionaryName", new Condition {ComparisonOperator = "EQ", AttributeValueList = new List<AttributeValue>() { new AttributeValue { S = DictionaryName }}} },
                  },
-                AttributesToGet = new List<string> { },
+                Select = Select.COUNT,
                 ConsistentRead = this.EnforceConsistentRead
               };
 
-              var resp = conn.GetConnection().Query(request);
+              // resp.Count covers only one page of the Query, so the pages are summed.
+              int count = 0;
+              Dictionary<string, AttributeValue> lastKey = null;
+              bool moreResults;
+              do
+              {
+                request.ExclusiveStartKey = lastKey;
+                var resp = conn.GetConnection().Query(request);
+                count += resp.Count;
 
-              logger.AddMessage(logger.GetStorageMessage("Name: {0}, {1} values", SanitizeString(this.SessionId, DictionaryName), resp.Count));
-              // resp.Count covers only this page of the Query, so a very large dictionary can be
-              // undercounted.
-              return resp.Count;
+                lastKey = resp.LastEvaluatedKey;
+                moreResults = lastKey != null && lastKey.Count > 0;
+              } while (moreResults);
+
+              logger.AddMessage(logger.GetStorageMessage("Name: {0}, {1} values", SanitizeString(this.SessionId, DictionaryName), count));
+              return count;
 
             }
           }
@@ -532,8 +558,8 @@ namespace Obnevio.WebAccess.WebStorage
 
 
     /// <summary>
-    /// Loads every key and value in one Query, which is limited to the first page. It backs both
-    /// CopyTo and enumeration.
+    /// Loads every key and value, reading every page of the Query. It backs both CopyTo and
+    /// enumeration.
     /// </summary>
     private List<KeyValuePair<string, DataType>> GetValues()
     {
@@ -556,23 +582,32 @@ namespace Obnevio.WebAccess.WebStorage
               ConsistentRead = this.EnforceConsistentRead
             };
 
-            var resp = conn.GetConnection().Query(request);
             var results = new List<KeyValuePair<string, DataType>>();
-            foreach (var item in resp.Items)
+            Dictionary<string, AttributeValue> lastKey = null;
+            bool moreResults;
+            do
             {
-              var key = item["ObjKey"].S;
-              DataType val;
-              if (item.TryGetValue("ObjValue", out AttributeValue obj))
+              request.ExclusiveStartKey = lastKey;
+              var resp = conn.GetConnection().Query(request);
+              foreach (var item in resp.Items)
               {
-                val = SerializationWrapper.Deserialize<DataType>(obj.B);
-              }
-              else
-              {
-                val = default(DataType);
+                var key = item["ObjKey"].S;
+                DataType val;
+                if (item.TryGetValue("ObjValue", out AttributeValue obj))
+                {
+                  val = SerializationWrapper.Deserialize<DataType>(obj.B);
+                }
+                else
+                {
+                  val = default(DataType);
+                }
+
+                results.Add(new KeyValuePair<string, DataType>(key, val));
               }
 
-              results.Add(new KeyValuePair<string, DataType>(key, val));
-            }
+              lastKey = resp.LastEvaluatedKey;
+              moreResults = lastKey != null && lastKey.Count > 0;
+            } while (moreResults);
             logger.AddMessage(logger.GetStorageMessage("Name: {0}, {1} values", SanitizeString(this.SessionId, DictionaryName), results.Count));
 
             return results;

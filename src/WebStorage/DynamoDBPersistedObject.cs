@@ -87,12 +87,15 @@ namespace Obnevio.WebAccess.WebStorage
                                 // them.
                                 for (int i = 2; i <= valueCount; i++)
                                 {
-                                    if (ddbt.GetTable().GetItem(WebStorageUtil.GetObjectKey(m_sessionId), WebStorageUtil.GetObjectSortKey(m_key, i), gio).TryGetValue("ObjValue", out DynamoDBEntry dd_objValue))
+                                    // A missing part is skipped here; the checksum of the joined
+                                    // bytes below then fails.
+                                    var partItem = ddbt.GetTable().GetItem(WebStorageUtil.GetObjectKey(m_sessionId), WebStorageUtil.GetObjectSortKey(m_key, i), gio);
+                                    if (partItem != null && partItem.TryGetValue("ObjValue", out DynamoDBEntry dd_objValue))
                                     {
                                         itemValues.Add((byte[])dd_objValue);
                                     }
 
-                                    if (totalItem.TryGetValue("Checksum", out dd_checksum) && uint.Parse((string)dd_checksum) != existingChecksum)
+                                    if (partItem != null && partItem.TryGetValue("Checksum", out dd_checksum) && uint.Parse((string)dd_checksum) != existingChecksum)
                                     {
                                         throw new Exception("Checksum mismatch on item " + SanitizeString(SessionID, m_key));
                                     }

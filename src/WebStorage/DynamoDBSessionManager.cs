@@ -335,9 +335,11 @@ namespace Obnevio.WebAccess.WebStorage
                     //
                     // https://aws.amazon.com/blogs/database/how-to-use-the-amazon-dynamodb-document-model-in-net-for-simpler-code/
                     var conditionExpression = new Expression();
-                    // The update succeeds only if the stored Expires is earlier than the new
-                    // value, so a ping that arrives late can never shorten a later expiry.
-                    conditionExpression.ExpressionStatement = "Expires < :val";
+                    // The update succeeds only if the stored Expires has not passed yet and is
+                    // earlier than the new value, so a ping that arrives late can never shorten
+                    // a later expiry.
+                    conditionExpression.ExpressionStatement = "Expires > :now AND Expires < :val";
+                    conditionExpression.ExpressionAttributeValues[":now"] = DateTime.UtcNow;
                     conditionExpression.ExpressionAttributeValues[":val"] = requests.Value;
                     var putConfig = new UpdateItemOperationConfig()
                     {
@@ -612,33 +614,42 @@ namespace Obnevio.WebAccess.WebStorage
 
                 foreach (string expiredSession in expiredSessions)
                 {
-                    // this is closer to when the SessionEnded method will be called
-                    byte[] serializedSessionObjects = sessionSerializer.GetSerializedRepositoryConnections(expiredSession);
-
-                    //log out expired (abandoned) session
-                    sessionSerializer.LogoutExpiredSession(expiredSession);
-
-                    //mark this session as expired in the database
-                    Document expire = new Document();
-                    expire["PK"] = WebStorageUtil.GetExpiredSessionsTableKey();
-                    expire["SK"] = expiredSession;
-                    expire["Expired"] = DateTime.UtcNow;
-                    WebStorageUtil.AddCommonAttributes(expire, expiredSession);
-                    if (serializedSessionObjects != null)
+                    // A failure for one session is reported and the loop goes on, since the
+                    // remaining sessions are already deleted from /Storage/Sessions.
+                    try
                     {
-                        expire["SerializedSessionList"] = serializedSessionObjects;
+                        // this is closer to when the SessionEnded method will be called
+                        byte[] serializedSessionObjects = sessionSerializer.GetSerializedRepositoryConnections(expiredSession);
+
+                        //log out expired (abandoned) session
+                        sessionSerializer.LogoutExpiredSession(expiredSession);
+
+                        //mark this session as expired in the database
+                        Document expire = new Document();
+                        expire["PK"] = WebStorageUtil.GetExpiredSessionsTableKey();
+                        expire["SK"] = expiredSession;
+                        expire["Expired"] = DateTime.UtcNow;
+                        WebStorageUtil.AddCommonAttributes(expire, expiredSession);
+                        if (serializedSessionObjects != null)
+                        {
+                            expire["SerializedSessionList"] = serializedSessionObjects;
+                        }
+                        // The expired record is written after logout and before SessionEnded, so
+                        // LookupExpiredSessions can pick the session up if the SessionEnded call below
+                        // fails.
+                        storageTable.GetTable().PutItem(expire, null);
+
+                        // NV-50608: The MaxBurstOperations cause the response to 
+                        // comsume more and more CPU time, eventually maxing out the CPU. 
+                        // But when DyanmoDB is throttling, we get an AmazonDynamoDBException back.
+                        System.Threading.Thread.Sleep(config._writeThrottleTime);
+
+                        sessionSerializer.SessionEnded(expiredSession);
                     }
-                    // The expired record is written after logout and before SessionEnded, so
-                    // LookupExpiredSessions can pick the session up if the SessionEnded call below
-                    // fails.
-                    storageTable.GetTable().PutItem(expire, null);
-
-                    // NV-50608: The MaxBurstOperations cause the response to 
-                    // comsume more and more CPU time, eventually maxing out the CPU. 
-                    // But when DyanmoDB is throttling, we get an AmazonDynamoDBException back.
-                    System.Threading.Thread.Sleep(config._writeThrottleTime);
-
-                    sessionSerializer.SessionEnded(expiredSession);
+                    catch (Exception e)
+                    {
+                        StorageEvents.ExceptionOccurred(e);
+                    }
                 }
 
 

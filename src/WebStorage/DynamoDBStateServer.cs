@@ -203,7 +203,7 @@ namespace Obnevio.WebAccess.WebStorage
         using (AmazonSQSClient sqsClient = WebStorageUtil.GetSqsClient(settings))
         {
           StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: CleanupQueue deleting {0}", (object) queueUrl));
-          sqsClient.DeleteQueueAsync(new DeleteQueueRequest()
+          sqsClient.DeleteQueue(new DeleteQueueRequest()
           {
             QueueUrl = queueUrl
           });

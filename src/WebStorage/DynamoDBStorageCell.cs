@@ -84,7 +84,7 @@ namespace Obnevio.WebAccess.WebStorage
 									reassembleValues.Add((byte[])reassembleValue);
 								}
 
-								if (result.TryGetValue("Checksum", out checksumEntry) && uint.Parse((string)checksumEntry) != checksum)
+								if (reassembleResult != null && reassembleResult.TryGetValue("Checksum", out checksumEntry) && uint.Parse((string)checksumEntry) != checksum)
 								{
 									throw new Exception("Checksum mismatch");
 								}

@@ -182,16 +182,25 @@ namespace Obnevio.WebAccess.WebStorage
             ConsistentRead = this.EnforceConsistentRead
           };
 
-          // A single Query call returns one page of results and LastEvaluatedKey is not followed,
-          // so only that page's keys are returned.
-          var response = connection.GetConnection().Query(queryreq);
-
-          var keys = new List<string>(response.Items.Count);
-          foreach (var item in response.Items)
+          // Each Query call returns one page of results, so LastEvaluatedKey is followed until
+          // every page has been read.
+          var keys = new List<string>();
+          Dictionary<string, AttributeValue> lastKey = null;
+          bool moreResults;
+          do
           {
-            var key = item["SK"].S;
-            keys.Add(key);
-          }
+            queryreq.ExclusiveStartKey = lastKey;
+            var response = connection.GetConnection().Query(queryreq);
+
+            foreach (var item in response.Items)
+            {
+              var key = item["SK"].S;
+              keys.Add(key);
+            }
+
+            lastKey = response.LastEvaluatedKey;
+            moreResults = lastKey != null && lastKey.Count > 0;
+          } while (moreResults);
 
           performanceLogger.AddMessage(performanceLogger.GetStorageMessage("Contains {0} keys, Name: {1}", keys.Count, SanitizeString(SessionId, DictionaryName)));
 
@@ -314,26 +323,33 @@ namespace Obnevio.WebAccess.WebStorage
           };
 
           // Because a single QueryRequest can't fetch more than 1MB of Dynamo's data,
-          // we would need to use a AbstractDocumentQueryFilter (not-recommended, but is in the official documentation https://docs.aws.amazon.com/sdk-for-net/v2/developer-guide/QueryScanDotNetDocumentAPI.html)
-          // or loop with QueryResponse.LastEvaluatedKey
-          var response = connection.GetConnection().Query(queryreq);
-          // As in Keys, only the first page of the query result is used.
-          var values = new List<DataType>(response.Items.Count);
-          foreach (var item in response.Items)
+          // we loop with QueryResponse.LastEvaluatedKey
+          var values = new List<DataType>();
+          Dictionary<string, AttributeValue> lastKey = null;
+          bool moreResults;
+          do
           {
-            // An entry without an ObjValue attribute adds the type's default, so the list keeps
-            // one element per stored item.
-            if (item.TryGetValue("ObjValue", out var objValueRaw))
+            queryreq.ExclusiveStartKey = lastKey;
+            var response = connection.GetConnection().Query(queryreq);
+            foreach (var item in response.Items)
             {
-              var data = SerializationWrapper.Deserialize<DataType>(objValueRaw.B);
-              values.Add(data);
-            }
-            else
-            {
-              values.Add(default(DataType));
+              // An entry without an ObjValue attribute adds the type's default, so the list keeps
+              // one element per stored item.
+              if (item.TryGetValue("ObjValue", out var objValueRaw))
+              {
+                var data = SerializationWrapper.Deserialize<DataType>(objValueRaw.B);
+                values.Add(data);
+              }
+              else
+              {
+                values.Add(default(DataType));
+              }
+
             }
 
-          }
+            lastKey = response.LastEvaluatedKey;
+            moreResults = lastKey != null && lastKey.Count > 0;
+          } while (moreResults);
 
           performanceLogger.AddMessage(performanceLogger.GetStorageMessage("Contains {0} values, Name: {1}", values.Count, SanitizeString(SessionId, DictionaryName)));
 
@@ -451,7 +467,7 @@ namespace Obnevio.WebAccess.WebStorage
         var scanOptions = new QueryOperationConfig();
         scanOptions.AttributesToGet = new List<string> { "PK", "SK" };
         scanOptions.ConsistentRead = false;
-        scanOptions.Select = SelectValues.AllProjectedAttributes;
+        scanOptions.Select = SelectValues.SpecificAttributes;
         scanOptions.Filter = scanFilter;
         var search = table.GetTable().Query(scanOptions);
 
@@ -538,16 +554,27 @@ namespace Obnevio.WebAccess.WebStorage
                   }
                 }
               },
-              AttributesToGet = new List<string>() { },
+              Select = Amazon.DynamoDBv2.Select.COUNT,
               ConsistentRead = this.EnforceConsistentRead
             };
 
-            // Count is the number of items in the first response page only.
-            var response = connection.GetConnection().Query(queryreq);
+            // Count is summed over every response page.
+            int count = 0;
+            Dictionary<string, AttributeValue> lastKey = null;
+            bool moreResults;
+            do
+            {
+              queryreq.ExclusiveStartKey = lastKey;
+              var response = connection.GetConnection().Query(queryreq);
+              count += response.Count;
 
-            performanceLogger.AddMessage(performanceLogger.GetStorageMessage("Name: {0}, {1} values", SanitizeString(SessionId, DictionaryName), response.Count));
+              lastKey = response.LastEvaluatedKey;
+              moreResults = lastKey != null && lastKey.Count > 0;
+            } while (moreResults);
 
-            return response.Count;
+            performanceLogger.AddMessage(performanceLogger.GetStorageMessage("Name: {0}, {1} values", SanitizeString(SessionId, DictionaryName), count));
+
+            return count;
           }
         }
         catch (Exception ex)
@@ -599,25 +626,34 @@ namespace Obnevio.WebAccess.WebStorage
             ConsistentRead = this.EnforceConsistentRead
           };
 
-          var response = connection.GetConnection().Query(queryreq);
-
-          // Entries are read from a single query page; an entry missing ObjValue gets the default
+          // Entries are read from every query page; an entry missing ObjValue gets the default
           // value.
           var values = new List<KeyValuePair<string, DataType>>();
-          foreach (var item in response.Items)
+          Dictionary<string, AttributeValue> lastKey = null;
+          bool moreResults;
+          do
           {
-            var key = item["SK"].S;
-            DataType data;
-            if (item.TryGetValue("ObjValue", out var objValueRaw))
+            queryreq.ExclusiveStartKey = lastKey;
+            var response = connection.GetConnection().Query(queryreq);
+
+            foreach (var item in response.Items)
             {
-              data = SerializationWrapper.Deserialize<DataType>(objValueRaw.B);
+              var key = item["SK"].S;
+              DataType data;
+              if (item.TryGetValue("ObjValue", out var objValueRaw))
+              {
+                data = SerializationWrapper.Deserialize<DataType>(objValueRaw.B);
+              }
+              else
+              {
+                data = default(DataType);
+              }
+              values.Add(new KeyValuePair<string, DataType>(key, data));
             }
-            else
-            {
-              data = default(DataType);
-            }
-            values.Add(new KeyValuePair<string, DataType>(key, data));
-          }
+
+            lastKey = response.LastEvaluatedKey;
+            moreResults = lastKey != null && lastKey.Count > 0;
+          } while (moreResults);
 
           performanceLogger.AddMessage(performanceLogger.GetStorageMessage("Name: {0}, {1} values", SanitizeString(SessionId, DictionaryName), values.Count));
 

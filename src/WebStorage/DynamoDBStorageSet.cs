@@ -194,11 +194,13 @@ namespace Obnevio.WebAccess.WebStorage
 							filter.AddCondition("PK", QueryOperator.Equal, new List<AttributeValue>() { new AttributeValue(SetName) });
 
 							QueryOperationConfig query = new QueryOperationConfig();
-							query.AttributesToGet = new List<string>();
-							query.Select = SelectValues.Count;
+							query.AttributesToGet = new List<string>() { "PK", "SK" };
+							query.Select = SelectValues.SpecificAttributes;
 							query.Filter = filter;
 
-							return table.GetTable().Query(query).Count;
+							// Search.Count asks for one page only, so the keys of every page are
+							// read and counted.
+							return table.GetTable().Query(query).GetRemaining().Count;
 						}
 					}
 				}
@@ -288,14 +290,23 @@ namespace Obnevio.WebAccess.WebStorage
 							AttributesToGet = new List<string>() { "PK", "SK" }
 						};
 
-						QueryResponse response = connection.GetConnection().Query(request);
-
-						List<string> setItems = new List<string>(response.Items.Count);
-						foreach (Dictionary<string, AttributeValue> values in response.Items)
+						List<string> setItems = new List<string>();
+						Dictionary<string, AttributeValue> lastKey = null;
+						bool moreResults;
+						do
 						{
-							// The sort key is the member string itself.
-							setItems.Add(values["SK"].S);
-						}
+							request.ExclusiveStartKey = lastKey;
+							QueryResponse response = connection.GetConnection().Query(request);
+
+							foreach (Dictionary<string, AttributeValue> values in response.Items)
+							{
+								// The sort key is the member string itself.
+								setItems.Add(values["SK"].S);
+							}
+
+							lastKey = response.LastEvaluatedKey;
+							moreResults = lastKey != null && lastKey.Count > 0;
+						} while (moreResults);
 
 						return setItems;
 					}
@@ -380,8 +391,9 @@ namespace Obnevio.WebAccess.WebStorage
 						DocumentBatchWrite deleteRequest = table.GetTable().CreateBatchWrite();
 
 						// Elements of other that are not members are still sent as deletes.
-						// DynamoDB accepts a delete of a missing key.
-						foreach (string elt in other)
+						// DynamoDB accepts a delete of a missing key, but not the same key twice
+						// in one batch.
+						foreach (string elt in other.Distinct())
 						{
 							Document setItem = new Document();
 							setItem["PK"] = SetName;
@@ -448,8 +460,8 @@ namespace Obnevio.WebAccess.WebStorage
 		public bool IsProperSubsetOf(IEnumerable<string> other)
 		{
 			// Comparing counts first avoids the scan when this set cannot be smaller. A proper
-			// subset needs strictly fewer items.
-			if (this.Count >= other.Count())
+			// subset needs strictly fewer items than other has distinct elements.
+			if (this.Count >= other.Distinct().Count())
 			{
 				return false;
 			}
@@ -544,7 +556,8 @@ namespace Obnevio.WebAccess.WebStorage
 
 						DocumentBatchWrite addRequest = table.GetTable().CreateBatchWrite();
 
-						foreach (string elt in other)
+						// A batch may not hold the same key twice, so repeated elements are sent once.
+						foreach (string elt in other.Distinct())
 						{
 							Document setItem = new Document();
 							setItem["PK"] = SetName;

@@ -77,9 +77,9 @@ namespace Obnevio.WebAccess.WebStorage
             logger.AddMessage(logger.GetStorageMessage("SetName: {0}", SanitizeString(SessionId, SetName)));
 
             // Deletes are batched, so strings that are not in the set are ignored rather than
-            // reported.
+            // reported. A batch may not hold the same key twice, so repeated strings are sent once.
             var batchWrite = table.GetTable().CreateBatchWrite();
-            foreach (var record in other)
+            foreach (var record in other.Distinct())
             {
               Document doc = new Document();
               doc["SetName"] = SetName;
@@ -158,8 +158,8 @@ namespace Obnevio.WebAccess.WebStorage
     public bool IsProperSubsetOf(IEnumerable<string> other)
     {
       // The count check runs first so SubsetCheck's full query is skipped when the set cannot be
-      // smaller than other. Counting other enumerates it, so duplicates inflate its count.
-      if (this.Count >= other.Count())
+      // smaller than other. Only distinct elements of other count, so duplicates don't inflate it.
+      if (this.Count >= other.Distinct().Count())
         return false;
 
       return SubsetCheck(other);
@@ -312,7 +312,8 @@ namespace Obnevio.WebAccess.WebStorage
 
             var batchWrite = table.GetTable().CreateBatchWrite();
 
-            foreach (var record in other)
+            // A batch may not hold the same key twice, so repeated strings are sent once.
+            foreach (var record in other.Distinct())
             {
               Document doc = new Document();
               doc["SetName"] = SetName;
@@ -472,14 +473,20 @@ namespace Obnevio.WebAccess.WebStorage
 
               var config = new QueryOperationConfig()
               {
-                AttributesToGet = new System.Collections.Generic.List<string>(),
-                Select = SelectValues.Count,
+                AttributesToGet = new System.Collections.Generic.List<string>()
+                {
+                  "SetName",
+                  "Value",
+                },
+                Select = SelectValues.SpecificAttributes,
                 Filter = filter,
               };
 
               Search search = table.GetTable().Query(config);
 
-              return search.Count;
+              // Search.Count asks for one page only, so the keys of every page are read and
+              // counted.
+              return search.GetRemaining().Count;
             }
           }
         }
@@ -532,8 +539,7 @@ namespace Obnevio.WebAccess.WebStorage
     {
       try
       {
-        // This uses the low-level client and reads only the first response page; it does not
-        // follow LastEvaluatedKey, as the paged searches above do.
+        // This uses the low-level client and follows LastEvaluatedKey until every page is read.
         using (DynamoDBConnection connection = DynamoDBConnectionPool.GetConnection())
         {
           using (var logger = new PersistentBase.PerformanceLogger(true, GetCurrentMethodName()))
@@ -559,14 +565,22 @@ namespace Obnevio.WebAccess.WebStorage
               },
             };
 
-            QueryResponse response = connection.GetConnection().Query(request);
-
-            //  Create a list which contains the correct size before adding items to it
-            List<string> valueEnum = new List<string>(response.Items.Count);
-            foreach (var valueFromDB in response.Items)
+            List<string> valueEnum = new List<string>();
+            Dictionary<string, AttributeValue> lastKey = null;
+            bool moreResults;
+            do
             {
-              valueEnum.Add(valueFromDB["Value"].S);
-            }
+              request.ExclusiveStartKey = lastKey;
+              QueryResponse response = connection.GetConnection().Query(request);
+
+              foreach (var valueFromDB in response.Items)
+              {
+                valueEnum.Add(valueFromDB["Value"].S);
+              }
+
+              lastKey = response.LastEvaluatedKey;
+              moreResults = lastKey != null && lastKey.Count > 0;
+            } while (moreResults);
 
             return valueEnum;
           }

@@ -22,9 +22,14 @@ namespace DynamoDB.Tests
     {
         public static readonly ConcurrentBag<string> LoggedOut = new ConcurrentBag<string>(), Ended = new ConcurrentBag<string>(), SerializedLoggedOut = new ConcurrentBag<string>();
         public static readonly ConcurrentQueue<string> Abandoned = new ConcurrentQueue<string>();
+        public static readonly ConcurrentBag<string> FailLogout = new ConcurrentBag<string>();
         public byte[] GetSerializedRepositoryConnections(string sessionId) => Encoding.UTF8.GetBytes(sessionId);
         public void LogoutSerializedSessions(byte[] serialized) { if (serialized != null) SerializedLoggedOut.Add(Encoding.UTF8.GetString(serialized)); }
-        public void LogoutExpiredSession(string sessionId) => LoggedOut.Add(sessionId);
+        public void LogoutExpiredSession(string sessionId)
+        {
+            if (FailLogout.Contains(sessionId)) throw new InvalidOperationException("logout failed");
+            LoggedOut.Add(sessionId);
+        }
         public void SessionEnded(string sessionId) => Ended.Add(sessionId);
         public List<string> PopAbandonedSessions()
         {
@@ -98,6 +103,23 @@ namespace DynamoDB.Tests
         }
 
         [Fact]
+        public void DictionaryLargerThanOneQueryPageIsReadWhole()
+        {
+            // Four values of 300 KB pass the 1 MB a single query returns.
+            IDictionary<string, byte[]> dict = WebStorageUtil.GetWebStorage(NewSession()).GetDictionary<byte[]>("big");
+            foreach (string key in new[] { "a", "b", "c", "d" })
+                dict[key] = new byte[300000];
+
+            Assert.Equal(new[] { "a", "b", "c", "d" }, dict.Keys.OrderBy(k => k));
+            Assert.Equal(4, dict.Values.Count);
+            Assert.Equal(4, dict.Count);
+            Assert.Equal(4, dict.Count());
+            var copy = new KeyValuePair<string, byte[]>[4];
+            dict.CopyTo(copy, 0);
+            Assert.Equal("d", copy.Max(p => p.Key));
+        }
+
+        [Fact]
         public void SetKeepsMembers()
         {
             string id = NewSession();
@@ -114,6 +136,32 @@ namespace DynamoDB.Tests
             Assert.Equal(new[] { "a" }, again.ToArray());
             again.Clear();
             Assert.Equal(0, set.Count);
+        }
+
+        [Fact]
+        public void SetTakesRepeatedElementsOnce()
+        {
+            ISet<string> set = WebStorageUtil.GetWebStorage(NewSession()).GetSet("set");
+            set.UnionWith(new[] { "a", "b", "a" });
+            Assert.Equal(2, set.Count);
+            Assert.False(set.IsProperSubsetOf(new[] { "a", "b", "b" }));
+            Assert.True(set.IsProperSubsetOf(new[] { "a", "b", "c" }));
+            set.ExceptWith(new[] { "a", "a" });
+            Assert.Equal(new[] { "b" }, set.ToArray());
+        }
+
+        [Fact]
+        public void SetLargerThanOneQueryPageIsReadWhole()
+        {
+            // 1100 members of 1000 characters pass the 1 MB a single query returns.
+            ISet<string> set = WebStorageUtil.GetWebStorage(NewSession()).GetSet("big");
+            set.UnionWith(Enumerable.Range(0, 1100).Select(i => i.ToString("D4") + new string('x', 996)));
+
+            Assert.Equal(1100, set.Count);
+            Assert.Equal(1100, set.Count());
+            var copy = new string[1100];
+            set.CopyTo(copy, 0);
+            Assert.DoesNotContain(null, copy);
         }
 
         [Fact]
@@ -153,6 +201,35 @@ namespace DynamoDB.Tests
         }
 
         [Fact]
+        public void ExpireSessionsGoesOnAfterOneSessionFails()
+        {
+            string failing = NewSession(), next = NewSession();
+            WriteSessionRow(failing, DateTime.UtcNow.AddMinutes(-1));
+            WriteSessionRow(next, DateTime.UtcNow.AddMinutes(20));
+            RecordingEvents.FailLogout.Add(failing);
+            RecordingEvents.Abandoned.Enqueue(next);
+
+            WebStorageUtil.ExpireSessions();
+
+            Assert.Contains(next, RecordingEvents.LoggedOut);
+            Assert.Contains(next, RecordingEvents.Ended);
+            Assert.NotNull(StorageTable().GetItem(App + ":EXPIREDSESSIONS", next));
+        }
+
+        [Fact]
+        public void PingOfSessionPastItsStoredExpiryGoesToPings()
+        {
+            string timedOut = NewSession();
+            WriteSessionRow(timedOut, DateTime.UtcNow.AddMinutes(-1));
+            WebStorageUtil.PingSession(timedOut);
+            WebStorageUtil.UpdateSessionTimeouts();
+
+            Table table = StorageTable();
+            Assert.True(table.GetItem(App + ":SESSIONS", timedOut)["Expires"].AsDateTime() < DateTime.UtcNow);
+            Assert.NotNull(table.GetItem(App + ":SESSIONPINGS", timedOut));
+        }
+
+        [Fact]
         public void UnExpireSessionAndPingsKeepSessionsAlive()
         {
             string marked = NewSession(), live = NewSession(), unknown = NewSession();
@@ -187,6 +264,30 @@ namespace DynamoDB.Tests
             Assert.False(dict.ContainsKey(idle));
             Assert.True(dict.ContainsKey(busy));
             Assert.DoesNotContain(url, sqs.ListQueues("DynamoTests-").QueueUrls);
+        }
+
+        [Fact]
+        public void CleanupExpiredSessionsReportsAFailedQueueDelete()
+        {
+            Configure(true);
+            var sqs = WebStorageUtil.GetSqsClient(WebStorageUtil.GetDynamoDBConfigSettings());
+            string idle = NewSession();
+            string url = sqs.CreateQueue("DynamoTests-" + idle).QueueUrl;
+            sqs.DeleteQueue(url);
+            WebStorageUtil.GetGlobalWebStorage().GetDictionary<string>("LongPollSQSQueueDict")[idle] =
+                "{\"LastActivity\":\"" + (WebStorageUtil.GetCurrentTime() - 9 * 3600) + "\",\"QueueUrl\":\"" + url + "\"}";
+            var reported = new ConcurrentBag<Exception>();
+            Action<Exception> record = reported.Add;
+            StorageEvents.OnExceptionOccurred += record;
+            try
+            {
+                WebStorageUtil.CleanupExpiredSessions();
+            }
+            finally
+            {
+                StorageEvents.OnExceptionOccurred -= record;
+            }
+            Assert.Contains(reported, e => e is Amazon.SQS.AmazonSQSException);
         }
 
         [Fact]

@@ -25,9 +25,14 @@ namespace DynamoDBLegacy.Tests
     {
         public static readonly ConcurrentQueue<string> Calls = new ConcurrentQueue<string>();
         public static readonly List<string> Abandoned = new List<string>();
+        public static readonly ConcurrentBag<string> FailLogout = new ConcurrentBag<string>();
         public byte[] GetSerializedRepositoryConnections(string sessionId) => new byte[] { 7 };
         public void LogoutSerializedSessions(byte[] serializedSessionObjects) { }
-        public void LogoutExpiredSession(string sessionId) => Calls.Enqueue("logout " + sessionId);
+        public void LogoutExpiredSession(string sessionId)
+        {
+            if (FailLogout.Contains(sessionId)) throw new InvalidOperationException("logout failed");
+            Calls.Enqueue("logout " + sessionId);
+        }
         public void SessionEnded(string sessionId) => Calls.Enqueue("ended " + sessionId);
         public List<string> PopAbandonedSessions() { var popped = Abandoned.ToList(); Abandoned.Clear(); return popped; }
     }
@@ -90,6 +95,48 @@ namespace DynamoDBLegacy.Tests
         }
 
         [Fact]
+        public void DictionaryLargerThanOneQueryPageIsReadWhole()
+        {
+            // Four values of 300 KB pass the 1 MB a single query returns.
+            IDictionary<string, byte[]> dict = Server(NewSession()).GetDictionary<byte[]>("big");
+            foreach (string key in new[] { "a", "b", "c", "d" })
+                dict[key] = new byte[300000];
+
+            Assert.Equal(new[] { "a", "b", "c", "d" }, dict.Keys.OrderBy(k => k));
+            Assert.Equal(4, dict.Values.Count);
+            Assert.Equal(4, dict.Count);
+            Assert.Equal(4, dict.Count());
+            dict.Clear();
+            Assert.Equal(0, dict.Count);
+        }
+
+        [Fact]
+        public void SetTakesRepeatedElementsOnce()
+        {
+            ISet<string> set = Server(NewSession()).GetSet("set");
+            set.UnionWith(new[] { "a", "b", "a" });
+            Assert.Equal(2, set.Count);
+            Assert.False(set.IsProperSubsetOf(new[] { "a", "b", "b" }));
+            Assert.True(set.IsProperSubsetOf(new[] { "a", "b", "c" }));
+            set.ExceptWith(new[] { "a", "a" });
+            Assert.Equal(new[] { "b" }, set.ToArray());
+        }
+
+        [Fact]
+        public void SetLargerThanOneQueryPageIsReadWhole()
+        {
+            // 1100 members of 1000 characters pass the 1 MB a single query returns.
+            ISet<string> set = Server(NewSession()).GetSet("big");
+            set.UnionWith(Enumerable.Range(0, 1100).Select(i => i.ToString("D4") + new string('x', 996)));
+
+            Assert.Equal(1100, set.Count);
+            Assert.Equal(1100, set.Count());
+            var copy = new string[1100];
+            set.CopyTo(copy, 0);
+            Assert.DoesNotContain(null, copy);
+        }
+
+        [Fact]
         public void SetKeepsEachMemberOnce()
         {
             string id = NewSession();
@@ -149,6 +196,22 @@ namespace DynamoDBLegacy.Tests
             Assert.Empty(Server(timedOut).GetSet("set"));
             Assert.Equal(1, Server(live).GetStorage<int>("cell").Read());
             Assert.Single(Server(live).GetSet("set"));
+        }
+
+        [Fact]
+        public void ExpireSessionsGoesOnAfterOneSessionFails()
+        {
+            string failing = NewSession(), next = NewSession();
+            WriteSession(failing, DateTime.UtcNow.AddMinutes(-1));
+            WriteSession(next, DateTime.UtcNow.AddMinutes(20));
+            RecordingEvents.FailLogout.Add(failing);
+            RecordingEvents.Abandoned.Add(next);
+
+            WebStorageUtil.ExpireSessions();
+
+            Assert.Contains("logout " + next, RecordingEvents.Calls);
+            Assert.Contains("ended " + next, RecordingEvents.Calls);
+            Assert.NotNull(Expired(next));
         }
 
         [Fact]
