@@ -21,7 +21,7 @@ namespace Obnevio.WebAccess.WebStorage
         public static byte[] Serialize<DataType>(DataType value)
         {
             if (Object.ReferenceEquals(value, null))
-                return (byte[])null;
+                return null;
 
             using (var memStream = new MemoryStream())
             {
@@ -90,9 +90,9 @@ namespace Obnevio.WebAccess.WebStorage
         protected string GetStorageMessage(string messageFormat, params object[] messageParams)
         {
             if (!StorageEvents.IsMessageLoggingEnabled(LogLevel.Debug))
-                return (string)null;
+                return null;
 
-            string message = (string)null;
+            string message = null;
             if (messageParams == null || messageParams.Length == 0)
                 message = messageFormat;
             else
@@ -103,7 +103,7 @@ namespace Obnevio.WebAccess.WebStorage
             MethodBase method = new StackTrace(1).GetFrame(0).GetMethod();
             string callingMethodName = string.Format("{0}.{1}()", GetType().GetFriendlyName(), method.Name);
 
-            return string.Format("{0} {1}", (object)callingMethodName, (object)message);
+            return string.Format("{0} {1}", callingMethodName, message);
         }
 
         protected string GetCurrentMethodName([CallerMemberName] string methodName = "")
@@ -175,15 +175,15 @@ namespace Obnevio.WebAccess.WebStorage
             public string GetStorageMessage(string messageFormat, params object[] messageParams)
             {
                 if (!StorageEvents.IsMessageLoggingEnabled(LogLevel.Debug) && !m_tracePerformance)
-                    return (string)null;
+                    return null;
 
-                string message = (string)null;
+                string message = null;
                 if (messageParams == null || messageParams.Length == 0)
                     message = messageFormat;
                 else
                     message = string.Format(messageFormat, messageParams);
 
-                return string.Format("{0} {1}", (object)m_callingMethodName, (object)message);
+                return string.Format("{0} {1}", m_callingMethodName, message);
             }
 
             public void Dispose()
@@ -229,7 +229,7 @@ namespace Obnevio.WebAccess.WebStorage
                 if (message == null || m_stopwatch == null)
                     return;
                 if (m_message != null)
-                    m_message = m_message + (object)' ' + message;
+                    m_message = m_message + ' ' + message;
                 else
                     m_message = message;
             }

@@ -142,9 +142,7 @@ namespace Obnevio.WebAccess.WebStorage
         }
 
         public override SessionStateStoreData GetItem(
-          HttpContext context, string
-
-          sessionId, out bool locked, out TimeSpan lockAge,
+          HttpContext context, string sessionId, out bool locked, out TimeSpan lockAge,
           out object lockId, out SessionStateActions actionFlags)
         {
             var methodName = GetCurrentMethodName();
@@ -718,13 +716,11 @@ namespace Obnevio.WebAccess.WebStorage
             try
             {
                 if (LockTake(sessionId, sessionId + "_lock", true))
-
                 {
                     try
                     {
                         Dictionary<string, object> sessionProps = InternalLoadItem(sessionId);
                         if (sessionProps != null)
-
                         {
                             sessionProps[ATTRIBUTE_LOCKED] = false;
                             sessionProps[ATTRIBUTE_LOCK_ID] = "";
@@ -832,9 +828,9 @@ namespace Obnevio.WebAccess.WebStorage
             return string.Format("{0}: SessionId {1}, Context {2}", methodName, SafeSessionId(sessionId) ?? "NULL", context == null ? "NULL" : "HttpContext");
         }
 
-        private static void LogInfo(string methodName)
+        private static void LogInfo(string message)
         {
-            StorageEvents.MessageOccurred(LogLevel.Debug, "{0}", methodName);
+            StorageEvents.MessageOccurred(LogLevel.Debug, "{0}", message);
         }
 
         private static void LogInfo(string methodName, string sessionId, HttpContext context)

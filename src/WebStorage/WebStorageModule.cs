@@ -52,7 +52,7 @@ namespace Obnevio.WebAccess.WebStorage
                     {
                         // The check and the save are not done under one lock, so two concurrent
                         // calls on one context could both save.
-                        if (application.Context.Items.Contains("PersistableCollectionSaved") == true)
+                        if (application.Context.Items.Contains("PersistableCollectionSaved"))
                         {
                             return;
                         }

@@ -392,12 +392,12 @@ namespace Obnevio.WebAccess.WebStorage
             sb.DataSource = s_PersistentProviderConfig["dataSource"];
             sb.MinPoolSize = 5;
 
-            string cata = "";
+            string catalog = "";
 
-            s_PersistentProviderConfig.TryGetValue("initialCatalog", out cata);
+            s_PersistentProviderConfig.TryGetValue("initialCatalog", out catalog);
             // An empty or missing catalog falls back to "WebAccessStorage".
-            if (string.IsNullOrEmpty(cata)) cata = "WebAccessStorage";
-            sb.InitialCatalog = cata;
+            if (string.IsNullOrEmpty(catalog)) catalog = "WebAccessStorage";
+            sb.InitialCatalog = catalog;
 
             sb.ConnectTimeout = 30;
 
@@ -473,10 +473,10 @@ namespace Obnevio.WebAccess.WebStorage
         /// Only the first character counts: "yes", "true" and "1" give true; "no", "false" and "0"
         /// give false; anything else, null or empty gives the default.
         /// </summary>
-        private static bool GetBooleanValue(string strVal, bool default_)
+        private static bool GetBooleanValue(string strVal, bool defaultValue)
         {
             if (string.IsNullOrEmpty(strVal))
-                return default_;
+                return defaultValue;
 
             string firstChar = strVal.Substring(0, 1).ToLowerInvariant();
 
@@ -484,7 +484,7 @@ namespace Obnevio.WebAccess.WebStorage
                 return true;
             if (firstChar == "n" || firstChar == "f" || firstChar == "0")
                 return false;
-            return default_;
+            return defaultValue;
         }
 
         public static IAmazonDynamoDB GetDynamoDBClient(DynamoDBConfigOptions config)
@@ -494,17 +494,17 @@ namespace Obnevio.WebAccess.WebStorage
             if (!string.IsNullOrEmpty(config._regionName))
                 region = RegionEndpoint.GetBySystemName(config._regionName);
 
-            var namoConfig = new AmazonDynamoDBConfig();
+            var dynamoConfig = new AmazonDynamoDBConfig();
 
             // A LocalUrl endpoint takes precedence over region, credentials and ServiceURL, and
             // uses fixed placeholder credentials.
             if (!string.IsNullOrEmpty(config._localUrl))
             {
-                namoConfig.ServiceURL = config._localUrl;
+                dynamoConfig.ServiceURL = config._localUrl;
 
                 return new AmazonDynamoDBClient(
                        "asdf", "ghjk",
-                       namoConfig);
+                       dynamoConfig);
             }
             else
             {
@@ -523,16 +523,16 @@ namespace Obnevio.WebAccess.WebStorage
                 }
 
                 if (region != null)
-                    namoConfig.RegionEndpoint = region;
+                    dynamoConfig.RegionEndpoint = region;
 
                 if (!string.IsNullOrEmpty(config._serviceURL))
-                    namoConfig.ServiceURL = config._serviceURL;
+                    dynamoConfig.ServiceURL = config._serviceURL;
 
                 // With no access key or profile, the SDK's default credential lookup is used.
                 if (awscred != null)
-                    return new AmazonDynamoDBClient(awscred, namoConfig);
+                    return new AmazonDynamoDBClient(awscred, dynamoConfig);
                 else
-                    return new AmazonDynamoDBClient(namoConfig);
+                    return new AmazonDynamoDBClient(dynamoConfig);
             }
         }
 
@@ -564,14 +564,14 @@ namespace Obnevio.WebAccess.WebStorage
         public static Amazon.RegionEndpoint GetRegion()
         {
             string key = "Region";
-            string tableName = null;
+            string regionName = null;
 
-            s_PersistentProviderConfig.TryGetValue(key, out tableName);
+            s_PersistentProviderConfig.TryGetValue(key, out regionName);
 
-            if (string.IsNullOrEmpty(tableName))
+            if (string.IsNullOrEmpty(regionName))
                 throw new System.Exception(string.Format("WebStorage: Missing table name {0}", key));
 
-            switch (tableName)
+            switch (regionName)
             {
                 case "us-east-1": return RegionEndpoint.USEast1;
                 case "us-west-1": return RegionEndpoint.USWest1;
@@ -690,9 +690,9 @@ namespace Obnevio.WebAccess.WebStorage
                 s_PersistentProviderConfig.TryGetValue("Application", out appKey);
 
                 if (string.IsNullOrEmpty(appKey))
-                    throw new System.Exception(string.Format("WebStorage: No Application name specified"));
+                    throw new System.Exception("WebStorage: No Application name specified");
                 if (appKey.Contains('-') || appKey.Contains(':'))
-                    throw new System.Exception(string.Format("WebStorage: Application name cannot contain - or :"));
+                    throw new System.Exception("WebStorage: Application name cannot contain - or :");
 
                 if (string.IsNullOrEmpty(s_applicationSuffix))
                 {
