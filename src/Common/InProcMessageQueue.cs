@@ -80,7 +80,7 @@ namespace Obnevio.WebAccess.Common
                     return;
                 }
 
-                var msgs = longPoll.GetMessages().Cast<Message>();
+                var msgs = longPoll.GetMessages();
                 tcs.SetResult(msgs);
             };
             // Registered after the timer exists, so a message arriving at once still finds a timer

@@ -20,7 +20,7 @@ namespace Obnevio.WebAccess.WebStorage
     internal class DynamoDBLegacyStateServer : IStateServer
     {
         private string m_SessionID;
-        private ConcurrentDictionary<string, LongPollMessageQueue<LongPollMessage>> s_queues;
+        private ConcurrentDictionary<string, LongPollMessageQueue<LongPollMessage>> m_queues;
 
         public DynamoDBLegacyStateServer(string sessionID)
         {
@@ -78,10 +78,10 @@ namespace Obnevio.WebAccess.WebStorage
         {
             // The dictionary is per instance, so only queues reached through this same server
             // object are shared.
-            if (s_queues == null)
+            if (m_queues == null)
             {
                 // Keys compare without regard to case under the current culture.
-                s_queues = new ConcurrentDictionary<string, LongPollMessageQueue<LongPollMessage>>(StringComparer.CurrentCultureIgnoreCase);
+                m_queues = new ConcurrentDictionary<string, LongPollMessageQueue<LongPollMessage>>(StringComparer.CurrentCultureIgnoreCase);
             }
         }
 
@@ -98,7 +98,7 @@ namespace Obnevio.WebAccess.WebStorage
                 InitQueues();
                 // GetOrAdd keeps a single queue under the fixed key, so repeated calls on this
                 // instance wrap the same underlying queue.
-                return new InProcMessageQueue<LongPollMessage>(s_queues.GetOrAdd("LongPollMessageQueue", _ => new LongPollMessageQueue<LongPollMessage>()));
+                return new InProcMessageQueue<LongPollMessage>(m_queues.GetOrAdd("LongPollMessageQueue", _ => new LongPollMessageQueue<LongPollMessage>()));
             }
 
             // The client is created even when the cloud SQL branch is taken and ends up unused.
@@ -166,7 +166,7 @@ namespace Obnevio.WebAccess.WebStorage
             if(serializedQueue is LongPollMessageQueue<LongPollMessage> inprocqueue)
             {
                 InitQueues();
-                s_queues["LongPollMessageQueue"] = inprocqueue;
+                m_queues["LongPollMessageQueue"] = inprocqueue;
                 return;
             }
 

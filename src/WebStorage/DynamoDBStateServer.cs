@@ -74,10 +74,10 @@ namespace Obnevio.WebAccess.WebStorage
 
     private void InitQueues()
     {
-      if (this.s_queues != null)
+      if (this.m_queues != null)
         return;
       // Queue names are matched without regard to case, using the current culture.
-      this.s_queues = new ConcurrentDictionary<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>>((IEqualityComparer<string>) StringComparer.CurrentCultureIgnoreCase);
+      this.m_queues = new ConcurrentDictionary<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>>((IEqualityComparer<string>) StringComparer.CurrentCultureIgnoreCase);
     }
 
     private static ConcurrentDictionary<string, DateTime> s_queuePingTimeDict = new ConcurrentDictionary<string, DateTime>();
@@ -141,7 +141,7 @@ namespace Obnevio.WebAccess.WebStorage
         this.InitQueues();
         // Without SQS the queue lives in this process under one fixed key, and its contents do not
         // outlive the process.
-        return (IWebStorageQueue<Web.Util.LongPollMessage>) new Obnevio.WebAccess.Common.InProcMessageQueue<Web.Util.LongPollMessage>(this.s_queues.GetOrAdd("LongPollMessageQueue", (Func<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>>) (unused => new Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>())));
+        return (IWebStorageQueue<Web.Util.LongPollMessage>) new Obnevio.WebAccess.Common.InProcMessageQueue<Web.Util.LongPollMessage>(this.m_queues.GetOrAdd("LongPollMessageQueue", (Func<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>>) (unused => new Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>())));
       }
       AmazonSQSClient sqsClient = WebStorageUtil.GetSqsClient(settings);
       IStorageCell<string> storageCell = this.GetStorage<string>("LongPollQueueName");
@@ -222,7 +222,7 @@ namespace Obnevio.WebAccess.WebStorage
       if (serializedQueue is Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage> longPollMessageQueue)
       {
         this.InitQueues();
-        this.s_queues["LongPollMessageQueue"] = longPollMessageQueue;
+        this.m_queues["LongPollMessageQueue"] = longPollMessageQueue;
       }
       else
         this.GetStorage<string>("LongPollQueueName").Write((string) serializedQueue);
@@ -237,6 +237,6 @@ namespace Obnevio.WebAccess.WebStorage
 
     private string m_SessionID;
 
-    private System.Collections.Concurrent.ConcurrentDictionary<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>> s_queues;
+    private System.Collections.Concurrent.ConcurrentDictionary<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>> m_queues;
   }
 }

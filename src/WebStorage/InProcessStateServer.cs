@@ -243,7 +243,7 @@ namespace Obnevio.WebAccess.WebStorage
   }
 
   /// <summary>
-  /// The InProcStorageCell class is an implementation of the IStorageCell derived class specific
+  /// The InProcessStorageCell class is an implementation of the IStorageCell derived class specific
   /// to the in-process state server implementation.
   /// </summary>
   /// <typeparam name="DataType"> The type of this storage cell.</typeparam>
@@ -266,14 +266,14 @@ namespace Obnevio.WebAccess.WebStorage
     #endregion
 
     // Makes uninitialized cell
-    // Used by GetStorageCell when the data did not exist before.
+    // Used by GetStorage when the data did not exist before.
     public InProcessStorageCell(string name, InProcessStateServer server)
     {
       m_Name = name;
       m_Server = server;
     }
 
-    // Used by GetStorageCell when data is already present.
+    // Used by GetStorage when data is already present.
     public InProcessStorageCell(string name, DataType data, InProcessStateServer server)
     {
       m_Data = data;

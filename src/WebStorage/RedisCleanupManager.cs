@@ -32,7 +32,7 @@ namespace Obnevio.WebAccess.WebStorage
             // The flush loop's lock keeps this write out of the gap between its snapshot and clear.
             lock (objectExpirationLock)
             {
-                pendingObjectExpirationTasks[objectName] = (DateTime)WebStorageUtil.GetItemExpirationAsDateTime();
+                pendingObjectExpirationTasks[objectName] = WebStorageUtil.GetItemExpirationAsDateTime();
             }
         }
 
@@ -135,7 +135,7 @@ namespace Obnevio.WebAccess.WebStorage
                             redisClient.KeyDelete(objectsToDelete.ToArray());
                             // Both the object keys and their expiration entries are removed, so
                             // deleted objects are not revisited.
-                            redisClient.HashDelete(WebStorageUtil.GetApplicationName() + ":ObjectExpirations", objectsToDelete.Select(_ => new RedisValue((string)_)).ToArray());
+                            redisClient.HashDelete(WebStorageUtil.GetApplicationName() + ":ObjectExpirations", objectsToDelete.Select(key => new RedisValue((string)key)).ToArray());
                             objectsToDelete.Clear();
                         }
                     }
@@ -144,7 +144,7 @@ namespace Obnevio.WebAccess.WebStorage
             if (objectsToDelete.Count > 0)
             {
                 redisClient.KeyDelete(objectsToDelete.ToArray());
-                redisClient.HashDelete(WebStorageUtil.GetApplicationName() + ":ObjectExpirations", objectsToDelete.Select(_ => new RedisValue((string)_)).ToArray());
+                redisClient.HashDelete(WebStorageUtil.GetApplicationName() + ":ObjectExpirations", objectsToDelete.Select(key => new RedisValue((string)key)).ToArray());
             }
         }
     }

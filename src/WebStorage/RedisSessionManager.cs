@@ -114,7 +114,7 @@ namespace Obnevio.WebAccess.WebStorage
                     // returned on this call.
                     if (DateTime.Now.Subtract(expirationAsDateTime).TotalHours >= 2)
                     {
-                        sessionIdsToDeleteLater.Add((string)expiredSessionId);
+                        sessionIdsToDeleteLater.Add(expiredSessionId);
                         totalEntriesCleanedUp++;
                     }
 
@@ -171,8 +171,7 @@ namespace Obnevio.WebAccess.WebStorage
                         // reset.
                         redisClient.HashDelete(WebStorageUtil.GetApplicationName() + ":ExpiredSessions", ping.Key);
 
-                        SessionEndedInfo j;
-                        s_sessionEndedCounts.TryRemove(ping.Key, out j);
+                        s_sessionEndedCounts.TryRemove(ping.Key, out _);
                     }
                 }
             }
@@ -333,7 +332,7 @@ namespace Obnevio.WebAccess.WebStorage
                 if (sessionTimeoutAsDateTime <= DateTime.Now)
                 {
                     StorageEvents.MessageOccurred(LogLevel.Informational, $"Redis: Expiring session {SafeSessionId(sessionId)}");
-                    sessionsToRemove.Add((string)sessionId);
+                    sessionsToRemove.Add(sessionId);
                 }
             }
 
@@ -388,14 +387,14 @@ namespace Obnevio.WebAccess.WebStorage
                 currentExpiredSessions.Add(info.sessionId);
                 if (!sessionsToRemove.Contains(info.sessionId))
                 {
-                    SessionEndedInfo info2;
-                    if (!s_sessionEndedCounts.TryGetValue(info.sessionId, out info2))
+                    SessionEndedInfo endedInfo;
+                    if (!s_sessionEndedCounts.TryGetValue(info.sessionId, out endedInfo))
                     {
-                        info2 = new SessionEndedInfo();
+                        endedInfo = new SessionEndedInfo();
                     }
                     // SessionEnded and logout of serialized sessions are re-sent at most three
                     // times per expired session.
-                    if (info2.sessionEndCount < 3)
+                    if (endedInfo.sessionEndCount < 3)
                     {
                         try
                         {
@@ -406,9 +405,9 @@ namespace Obnevio.WebAccess.WebStorage
                         {
                             StorageEvents.ExceptionOccurred(ex);
                         }
-                        info2.sessionEndCount++;
-                        info2.sessionLastEnded = DateTime.Now;
-                        s_sessionEndedCounts[info.sessionId] = info2;
+                        endedInfo.sessionEndCount++;
+                        endedInfo.sessionLastEnded = DateTime.Now;
+                        s_sessionEndedCounts[info.sessionId] = endedInfo;
                     }
                 }
             }
@@ -419,8 +418,7 @@ namespace Obnevio.WebAccess.WebStorage
             {
                 if (!currentExpiredSessions.Contains(expiredSession))
                 {
-                    SessionEndedInfo i;
-                    s_sessionEndedCounts.TryRemove(expiredSession, out i);
+                    s_sessionEndedCounts.TryRemove(expiredSession, out _);
                 }
             }
         }

@@ -16,18 +16,18 @@ namespace Obnevio.WebAccess.WebStorage
         /// One connection multiplexer and database handle are shared by all instances and opened
         /// once per process in the static constructor.
         /// </summary>
-        private static ConnectionMultiplexer redisConnectionMultiPlexer = null;
+        private static ConnectionMultiplexer redisConnectionMultiplexer = null;
         private static IDatabase redisClient = null;
         private string m_SessionID;
         private static Dictionary<string, Common.IWebStorageQueue<Web.Util.LongPollMessage>> s_activeQueues = new Dictionary<string, Common.IWebStorageQueue<Web.Util.LongPollMessage>>();
-        private ConcurrentDictionary<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>> s_queues;
+        private ConcurrentDictionary<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>> m_queues;
 
         static RedisStateServer()
         {
             // A failure to connect here throws from the type initializer, which leaves the type
             // unusable for the rest of the process.
-            redisConnectionMultiPlexer = ConnectionMultiplexer.Connect(WebStorageUtil.GetRedisConfigSettings().Host);
-            redisClient = redisConnectionMultiPlexer.GetDatabase();
+            redisConnectionMultiplexer = ConnectionMultiplexer.Connect(WebStorageUtil.GetRedisConfigSettings().Host);
+            redisClient = redisConnectionMultiplexer.GetDatabase();
 
             // The thread-theft flag is set after the connection above is already opened.
             ConnectionMultiplexer.SetFeatureFlag("preventthreadtheft", true);
@@ -85,9 +85,9 @@ namespace Obnevio.WebAccess.WebStorage
         {
             // Lazily creates the per-instance queue map; case-insensitive keys use the current
             // culture.
-            if (this.s_queues == null)
+            if (this.m_queues == null)
             {
-                s_queues = new ConcurrentDictionary<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>>(StringComparer.CurrentCultureIgnoreCase);
+                m_queues = new ConcurrentDictionary<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>>(StringComparer.CurrentCultureIgnoreCase);
             }
         }
 
@@ -114,7 +114,7 @@ namespace Obnevio.WebAccess.WebStorage
             {
                 if (!s_activeQueues.TryGetValue(queueName, out queue))
                 {
-                    s_activeQueues[queueName] = (queue = new Common.RedisMessageQueue<Web.Util.LongPollMessage>(GetConnectionMultiPlexer(), queueName));
+                    s_activeQueues[queueName] = (queue = new Common.RedisMessageQueue<Web.Util.LongPollMessage>(GetConnectionMultiplexer(), queueName));
                 }
             }
 
@@ -187,11 +187,11 @@ namespace Obnevio.WebAccess.WebStorage
         {
             // An in-process queue object is kept on this instance only under a fixed key; anything
             // else must be a string queue name.
-            Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage> sqlQueue = serializedQueue as Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>;
-            if (sqlQueue != null)
+            Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage> longPollMessageQueue = serializedQueue as Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>;
+            if (longPollMessageQueue != null)
             {
                 InitQueues();
-                s_queues["LongPollMessageQueue"] = sqlQueue;
+                m_queues["LongPollMessageQueue"] = longPollMessageQueue;
 
                 return;
             }
@@ -201,9 +201,9 @@ namespace Obnevio.WebAccess.WebStorage
             this.GetStorage<string>("LongPollQueueName").Write(queueName);
         }
 
-        public static ConnectionMultiplexer GetConnectionMultiPlexer()
+        public static ConnectionMultiplexer GetConnectionMultiplexer()
         {
-            return redisConnectionMultiPlexer;
+            return redisConnectionMultiplexer;
         }
 
         public static IDatabase GetClient()
