@@ -129,7 +129,7 @@ namespace Obnevio.WebAccess.Common
             // A wait that sees no update of this task gives the default value.
             if (latestMessageBuf == null)
                 return default(Message);
-            return (Message)SerializationWrapper.Deserialize<Message>(Convert.FromBase64String(latestMessageBuf)); 
+            return SerializationWrapper.Deserialize<Message>(Convert.FromBase64String(latestMessageBuf)); 
         }
     }
 }

@@ -120,13 +120,13 @@ namespace Obnevio.WebAccess.WebStorage
         // and once we're done putting any messages that we couldn't insert back into the queue
         internal void RunInsertJob(IDbConnection conn, string tablePrefix)
         {
-            List<CloudMessage> newQueue;
+            List<CloudMessage> toInsert;
             lock (_lock)
             {
                 // The buffer is swapped for a fresh list under the lock, so senders keep adding
                 // while the inserts run without holding it.
-                newQueue = queuedInserts;
-                if (newQueue.Count == 0)
+                toInsert = queuedInserts;
+                if (toInsert.Count == 0)
                 {
                     return;
                 }
@@ -140,9 +140,9 @@ namespace Obnevio.WebAccess.WebStorage
                         + "(\"QueueName\", \"MessageBody\", \"DateTime\") "
                         + "values (@queueName, @body, @messageTime)";
 
-                    for (int i = 0; i < newQueue.Count; )
+                    for (int i = 0; i < toInsert.Count; )
                     {
-                        var msg = newQueue[i];
+                        var msg = toInsert[i];
                         cmd.Parameters.Clear();
                         cmd.Parameters.Add(new NpgsqlParameter("queueName", msg.QueueName));
                         cmd.Parameters.Add(new NpgsqlParameter("body", msg.Body));
@@ -150,7 +150,7 @@ namespace Obnevio.WebAccess.WebStorage
                         try
                         {
                             cmd.ExecuteNonQuery();
-                            newQueue.RemoveAt(i);
+                            toInsert.RemoveAt(i);
                             // don't increment i because we removed an item
                         }
                         catch (DbException)
@@ -164,14 +164,14 @@ namespace Obnevio.WebAccess.WebStorage
             }
             finally
             {
-                if (newQueue.Count > 0)
+                if (toInsert.Count > 0)
                 {
                     lock (_lock)
                     {
                         // Rows that still fail are retried on the next job, but only if queued
                         // within the last 5 minutes; older ones are dropped.
                         DateTime cutoff = DateTime.Now.AddMinutes(-5);
-                        queuedInserts.AddRange(newQueue.Where(msg => msg.MessageTime > cutoff));
+                        queuedInserts.AddRange(toInsert.Where(msg => msg.MessageTime > cutoff));
                     }
                 }
             }
@@ -257,7 +257,7 @@ namespace Obnevio.WebAccess.WebStorage
             };
 
             inserter = new MessageInserter();
-            msgCheckTimer = new Timer(TimerCallback, null /*state*/, callbackStart, callbackPeriod);
+            msgCheckTimer = new Timer(CheckMessages, null /*state*/, callbackStart, callbackPeriod);
         }
         public static string ConnectionString { get; set; }
         public static string TablePrefix { get; set; } // this will let admin specify a prefix for table names
@@ -345,7 +345,7 @@ namespace Obnevio.WebAccess.WebStorage
             msgCheckTimer.Dispose();
         }
 
-        private void TimerCallback(object unused)
+        private void CheckMessages(object unused)
         {
             // Checked outside the try, so a callback that returns here leaves the flag to the run
             // that set it.

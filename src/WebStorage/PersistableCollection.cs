@@ -27,10 +27,10 @@ namespace Obnevio.WebAccess.WebStorage
             // removed in the meantime are skipped.
             foreach (var key in this.toSave.Keys)
             {
-                IPersistable cell;
-                if (this.toSave.TryGetValue(key, out cell))
+                IPersistable persistable;
+                if (this.toSave.TryGetValue(key, out persistable))
                 {
-                    cell.Persist();
+                    persistable.Persist();
                 }
             }
         }

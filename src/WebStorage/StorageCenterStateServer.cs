@@ -86,14 +86,14 @@ namespace Obnevio.WebAccess.WebStorage
             // Objects all share one partition key per session, and the key name only varies the
             // sort key, so the same name reaches the same item through AddPersistedObject,
             // GetPersistedObject, GetStorage and SetStorage.
-            var store = serverStore.GetPersistedItem<DataType>(WebStorageUtil.GetObjectKey(this.SessionID), WebStorageUtil.GetObjectSortKey(keyName, 1), new Obnevio.StorageCenter.PersistentStorageOptions()
+            var item = serverStore.GetPersistedItem<DataType>(WebStorageUtil.GetObjectKey(this.SessionID), WebStorageUtil.GetObjectSortKey(keyName, 1), new Obnevio.StorageCenter.PersistentStorageOptions()
             {
                 ApplicationName = WebStorageUtil.GetApplicationName(),
                 SessionID = this.SessionID,
                 TimeoutSpan = WebStorageUtil.GetTimeExpireTimeSpan(),
             });
 
-            WebStorageModule.AddPersistedObject(System.Web.HttpContext.Current, keyName, new StorageCenterPersistedObject<DataType>(SessionID, value, store));
+            WebStorageModule.AddPersistedObject(System.Web.HttpContext.Current, keyName, new StorageCenterPersistedObject<DataType>(SessionID, value, item));
         }
 
         public System.Collections.Generic.IDictionary<string, DataType> GetDictionary<DataType>(string dictName, bool enforceConsistentRead = true, WebStorageTech storageTech = WebStorageTech.Default, WebStorageType storageType = WebStorageType.Persistent)
