@@ -34,22 +34,22 @@ namespace Obnevio.WebAccess.WebStorage
         {
             try
             {
-                using (DynamoDBTable ddbt = DynamoDBConnectionPool.GetTable(WebStorageUtil.GetRawTableName(WebStorageTable.Storage)))
+                using (DynamoDBTable table = DynamoDBConnectionPool.GetTable(WebStorageUtil.GetRawTableName(WebStorageTable.Storage)))
                 {
-                    using (PersistentBase.PerformanceLogger pl = new PerformanceLogger(true, GetCurrentMethodName()))
+                    using (PersistentBase.PerformanceLogger logger = new PerformanceLogger(true, GetCurrentMethodName()))
                     {
-                        pl.SetSessionId(SessionID);
+                        logger.SetSessionId(SessionID);
 
-                        GetItemOperationConfig gio = new GetItemOperationConfig();
+                        GetItemOperationConfig config = new GetItemOperationConfig();
                         // Consistent read, so a value written just before is returned rather than
                         // an older copy.
-                        gio.ConsistentRead = true;
-                        gio.AttributesToGet = new List<string> { "ObjValue", "ValueCount", "Expiration", "Checksum" };
+                        config.ConsistentRead = true;
+                        config.AttributesToGet = new List<string> { "ObjValue", "ValueCount", "Expiration", "Checksum" };
                         int bytesRead = 0;
                         // Part 1 is always read first; it carries ValueCount, Expiration and
                         // Checksum for the whole value.
-                        var totalItem = ddbt.GetTable().GetItem(WebStorageUtil.GetObjectKey(m_sessionId), WebStorageUtil.GetObjectSortKey(m_key, 1), gio);
-                        if (totalItem == null || !totalItem.ContainsKey("ObjValue"))
+                        var firstPart = table.GetTable().GetItem(WebStorageUtil.GetObjectKey(m_sessionId), WebStorageUtil.GetObjectSortKey(m_key, 1), config);
+                        if (firstPart == null || !firstPart.ContainsKey("ObjValue"))
                         {
                             this.Value = default(DataType);
                         }
@@ -57,24 +57,24 @@ namespace Obnevio.WebAccess.WebStorage
                         {
                             // An item without ValueCount is read as a single part.
                             int valueCount = 1;
-                            if (totalItem.TryGetValue("ValueCount", out DynamoDBEntry dd_valueCount))
+                            if (firstPart.TryGetValue("ValueCount", out DynamoDBEntry dd_valueCount))
                             {
                                 valueCount = (int)dd_valueCount;
                             }
 
-                            if (totalItem.TryGetValue("Expiration", out DynamoDBEntry dd_expiration))
+                            if (firstPart.TryGetValue("Expiration", out DynamoDBEntry dd_expiration))
                             {
                                 this.m_expiration = (long)dd_expiration;
                             }
 
-                            byte[] objValue = (byte[])totalItem["ObjValue"];
+                            byte[] objValue = (byte[])firstPart["ObjValue"];
                             if (valueCount > 1)
                             {
                                 // Persist stores a checksum only when the value was split, so a
                                 // single part is never checked.
                                 uint existingChecksum = 0;
                                 bool validateChecksum = false;
-                                if (totalItem.TryGetValue("Checksum", out DynamoDBEntry dd_checksum))
+                                if (firstPart.TryGetValue("Checksum", out DynamoDBEntry dd_checksum))
                                 {
                                     existingChecksum = uint.Parse((string)dd_checksum);
                                     validateChecksum = true;
@@ -89,7 +89,7 @@ namespace Obnevio.WebAccess.WebStorage
                                 {
                                     // A missing part is skipped here; the checksum of the joined
                                     // bytes below then fails.
-                                    var partItem = ddbt.GetTable().GetItem(WebStorageUtil.GetObjectKey(m_sessionId), WebStorageUtil.GetObjectSortKey(m_key, i), gio);
+                                    var partItem = table.GetTable().GetItem(WebStorageUtil.GetObjectKey(m_sessionId), WebStorageUtil.GetObjectSortKey(m_key, i), config);
                                     if (partItem != null && partItem.TryGetValue("ObjValue", out DynamoDBEntry dd_objValue))
                                     {
                                         itemValues.Add((byte[])dd_objValue);
@@ -133,7 +133,7 @@ namespace Obnevio.WebAccess.WebStorage
                         // bytes in the next Persist comparison.
                         if (m_lastVal == null)
                             m_lastVal = new byte[0];
-                        pl.AddMessage(pl.GetStorageMessage("Key: {0}, retrieved {1} b", SanitizeString(SessionID, m_key), bytesRead));
+                        logger.AddMessage(logger.GetStorageMessage("Key: {0}, retrieved {1} b", SanitizeString(SessionID, m_key), bytesRead));
                     }
                 }
             }
@@ -163,7 +163,7 @@ namespace Obnevio.WebAccess.WebStorage
             try
             {
                 byte[] newVal = Serialize(Value);
-                int oldBytes = m_lastVal != null ? (int)m_lastVal.Length : 0;
+                int oldBytes = m_lastVal != null ? m_lastVal.Length : 0;
                 // The write is skipped only when a previous value is known, the bytes are
                 // identical and expiry is at least an hour away. An object built with a value has
                 // no m_lastVal, so its first Persist always writes.
@@ -187,18 +187,18 @@ namespace Obnevio.WebAccess.WebStorage
                     {
                         // Every part is MAX_ITEM_SIZE bytes except the last, which takes the
                         // remainder; with a limit of 400, 1000 bytes become 400, 400 and 200.
-                        byte[] partialVal = new byte[Math.Min(newVal.Length - copyIndex, (int)MAX_ITEM_SIZE)];
+                        byte[] partialVal = new byte[Math.Min(newVal.Length - copyIndex, MAX_ITEM_SIZE)];
                         System.Array.Copy(newVal, copyIndex, partialVal, 0, partialVal.Length);
                         itemValues.Add(partialVal);
                         copyIndex += partialVal.Length;
                     }
                 }
 
-                using (DynamoDBTable ddbt = DynamoDBConnectionPool.GetTable(WebStorageUtil.GetRawTableName(WebStorageTable.Storage)))
+                using (DynamoDBTable table = DynamoDBConnectionPool.GetTable(WebStorageUtil.GetRawTableName(WebStorageTable.Storage)))
                 {
-                    using (PersistentBase.PerformanceLogger pl = new PerformanceLogger(true, GetCurrentMethodName()))
+                    using (PersistentBase.PerformanceLogger logger = new PerformanceLogger(true, GetCurrentMethodName()))
                     {
-                        pl.SetSessionId(SessionID);
+                        logger.SetSessionId(SessionID);
 
                         uint checksum = 0;
                         if (itemValues.Count > 1)
@@ -236,9 +236,9 @@ namespace Obnevio.WebAccess.WebStorage
                                 newBytes = itemValues[valueNum - 1].Length;
                             }
 
-                            pl.AddMessage(pl.GetStorageMessage("Key: {0}, writing {1} b (was {2} b)", SanitizeString(SessionID, m_key), newBytes, oldBytes));
+                            logger.AddMessage(logger.GetStorageMessage("Key: {0}, writing {1} b (was {2} b)", SanitizeString(SessionID, m_key), newBytes, oldBytes));
 
-                            ddbt.GetTable().PutItem(item);
+                            table.GetTable().PutItem(item);
                         }
 
                         // m_lastVal changes only after every part is written. If a put throws, the

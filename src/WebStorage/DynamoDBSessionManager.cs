@@ -211,9 +211,9 @@ namespace Obnevio.WebAccess.WebStorage
                                     // The attribute is optional, because ExpireSession only writes
                                     // it when the serializer returned bytes. When it is absent the
                                     // result entry carries null.
-                                    if (expiredSession.TryGetValue("SerializedSessionList", out var sesionObj))
+                                    if (expiredSession.TryGetValue("SerializedSessionList", out var sessionObj))
                                     {
-                                        serializedSessionObjects = (byte[])sesionObj;
+                                        serializedSessionObjects = (byte[])sessionObj;
                                         if (serializedSessionObjects != null && serializedSessionObjects.Length > 0)
                                         {
                                             haveSerializedSessionsCount++;
@@ -271,8 +271,6 @@ namespace Obnevio.WebAccess.WebStorage
             removeDoc["PK"] = WebStorageUtil.GetExpiredSessionsTableKey();
             removeDoc["SK"] = sessionId;
 
-            var deleteConfig = new DeleteItemOperationConfig();
-            deleteConfig.ReturnValues = ReturnValues.None;
             // Deletes without a condition. The returned flag only decides which debug message is
             // logged.
             bool deleted = storageTable.GetTable().TryDeleteItem(removeDoc, null);
@@ -312,17 +310,17 @@ namespace Obnevio.WebAccess.WebStorage
             using (DynamoDBTable storageTable = DynamoDBConnectionPool.GetTable(WebStorageUtil.GetRawTableName(WebStorageTable.Storage)))
             {
                 //take items from the slqueue and ping the session timeout table with ttl
-                foreach (KeyValuePair<string, DateTime> requests in updates)
+                foreach (KeyValuePair<string, DateTime> ping in updates)
                 {
-                    StorageEvents.MessageOccurred(LogLevel.Debug, "DynamoDB: UpdateSessionTimeouts pinging {0}", PersistentBase.SafeSessionId(requests.Key));
+                    StorageEvents.MessageOccurred(LogLevel.Debug, "DynamoDB: UpdateSessionTimeouts pinging {0}", PersistentBase.SafeSessionId(ping.Key));
 
                     Document pingSession = new Document();
                     pingSession["PK"] = WebStorageUtil.GetSessionsTableKey();
-                    pingSession["SK"] = requests.Key;
+                    pingSession["SK"] = ping.Key;
                     // The ping writes the session's new expiry time, which the caller computed
                     // earlier.
-                    pingSession["Expires"] = requests.Value;
-                    WebStorageUtil.AddCommonAttributes(pingSession, requests.Key);
+                    pingSession["Expires"] = ping.Value;
+                    WebStorageUtil.AddCommonAttributes(pingSession, ping.Key);
 
                     // Optimization: Use ConditionalExpression so that only a session 
                     // that hasn't expired can be pinged. In a scenario where several 
@@ -340,32 +338,32 @@ namespace Obnevio.WebAccess.WebStorage
                     // a later expiry.
                     conditionExpression.ExpressionStatement = "Expires > :now AND Expires < :val";
                     conditionExpression.ExpressionAttributeValues[":now"] = DateTime.UtcNow;
-                    conditionExpression.ExpressionAttributeValues[":val"] = requests.Value;
-                    var putConfig = new UpdateItemOperationConfig()
+                    conditionExpression.ExpressionAttributeValues[":val"] = ping.Value;
+                    var updateConfig = new UpdateItemOperationConfig()
                     {
                         ConditionalExpression = conditionExpression,
                         ReturnValues = ReturnValues.None
                     };
 
                     // Attempt a conditional update to /Sessions/Sessions
-                    if (storageTable.GetTable().TryUpdateItem(pingSession, putConfig))
+                    if (storageTable.GetTable().TryUpdateItem(pingSession, updateConfig))
                     {
-                        StorageEvents.MessageOccurred(LogLevel.Debug, "DynamoDB: UpdateSessionTimeouts pinged {0}", PersistentBase.SafeSessionId(requests.Key));
+                        StorageEvents.MessageOccurred(LogLevel.Debug, "DynamoDB: UpdateSessionTimeouts pinged {0}", PersistentBase.SafeSessionId(ping.Key));
 
                         // Optimization: If we successfully pinged /Storage/Sessions, then we 
                         // know it was still active, so we want to make sure the session is not 
                         // still marked as expired in /Storage/Sessions/Expired.
-                        RemoveSessionFromExpiredList(storageTable, requests.Key);
+                        RemoveSessionFromExpiredList(storageTable, ping.Key);
 
                         // Reset SessionEnded count since the session is valid
                         SessionEndedInfo seInfo;
                         // A session that has been pinged successfully is alive, so its count of
                         // end attempts starts over.
-                        s_sessionEndedCounts.TryRemove(requests.Key, out seInfo);
+                        s_sessionEndedCounts.TryRemove(ping.Key, out seInfo);
                     }
                     else
                     {
-                        StorageEvents.MessageOccurred(LogLevel.Debug, "DynamoDB: UpdateSessionTimeouts adding {0} to pings table", PersistentBase.SafeSessionId(requests.Key));
+                        StorageEvents.MessageOccurred(LogLevel.Debug, "DynamoDB: UpdateSessionTimeouts adding {0} to pings table", PersistentBase.SafeSessionId(ping.Key));
 
                         // The ConditionalExpression failed, which means we tried to ping 
                         // a session that had already expired. This likely means the client 
@@ -377,9 +375,9 @@ namespace Obnevio.WebAccess.WebStorage
                         // The same record is written to the pings partition without any condition.
                         // LookupActiveSessions counts it as active until its Expires passes.
                         pingSession["PK"] = WebStorageUtil.GetSessionPingsTableKey();
-                        pingSession["SK"] = requests.Key;
-                        pingSession["Expires"] = requests.Value;
-                        WebStorageUtil.AddCommonAttributes(pingSession, requests.Key);
+                        pingSession["SK"] = ping.Key;
+                        pingSession["Expires"] = ping.Value;
+                        WebStorageUtil.AddCommonAttributes(pingSession, ping.Key);
                         storageTable.GetTable().PutItem(pingSession, null);
                     }
 
@@ -397,7 +395,7 @@ namespace Obnevio.WebAccess.WebStorage
         public void CleanupExpiredSessions()
         {
             //load the dictionary
-            JavaScriptSerializer s = new JavaScriptSerializer();
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
 
             int count = 0;
             TimeSpan maxAge = TimeSpan.Zero;
@@ -411,7 +409,7 @@ namespace Obnevio.WebAccess.WebStorage
                 try
                 {
                     //get the last activity
-                    Dictionary<string, string> sessionItems = s.Deserialize<Dictionary<string, string>>(kv.Value);
+                    Dictionary<string, string> sessionItems = serializer.Deserialize<Dictionary<string, string>>(kv.Value);
                     DateTime lastActivity = WebStorageUtil.ConvertUnixTime(long.Parse(sessionItems["LastActivity"]));
                     TimeSpan age = (DateTime.UtcNow - lastActivity);
                     if (age > maxAge)
@@ -656,10 +654,10 @@ namespace Obnevio.WebAccess.WebStorage
                 // Let's go over the Expired session list as well
 
                 List<ExpiredSessionInfo> expiredSessionInfos = LookupExpiredSessions();
-                HashSet<string> exiredIds = new HashSet<string>();
+                HashSet<string> expiredIds = new HashSet<string>();
                 foreach (var sessInfo in expiredSessionInfos)
                 {
-                    exiredIds.Add(sessInfo.sessionId);
+                    expiredIds.Add(sessInfo.sessionId);
                     if (!expiredSessions.Contains(sessInfo.sessionId))
                     {
                         SessionEndedInfo seInfo;
@@ -687,7 +685,7 @@ namespace Obnevio.WebAccess.WebStorage
                 // Using "ToArray() to avoid collection is modified while iterating
                 foreach (string expiredId in s_sessionEndedCounts.Keys.ToArray())
                 {
-                    if (!exiredIds.Contains(expiredId))
+                    if (!expiredIds.Contains(expiredId))
                     {
                         SessionEndedInfo seInfo;
                         s_sessionEndedCounts.TryRemove(expiredId, out seInfo);

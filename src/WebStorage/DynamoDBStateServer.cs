@@ -26,7 +26,7 @@ namespace Obnevio.WebAccess.WebStorage
       WebStorageTech storageTech = WebStorageTech.Dynamo,
       WebStorageType storageType = WebStorageType.Persistent)
     {
-      return (IStorageCell<DataType>) new DynamoDBStorageCell<DataType>(this.m_SessionID, cellName);
+      return new DynamoDBStorageCell<DataType>(this.m_SessionID, cellName);
     }
 
     public void SetStorage<DataType>(
@@ -44,7 +44,7 @@ namespace Obnevio.WebAccess.WebStorage
       WebStorageTech storageTech = WebStorageTech.Dynamo,
       WebStorageType storageType = WebStorageType.Persistent)
     {
-      return (IDictionary<string, DataType>) new DynamoDBStorageDictionary<DataType>(this.m_SessionID, dictName, enforceConsistentRead);
+      return new DynamoDBStorageDictionary<DataType>(this.m_SessionID, dictName, enforceConsistentRead);
     }
 
     public ISet<string> GetSet(
@@ -52,7 +52,7 @@ namespace Obnevio.WebAccess.WebStorage
       WebStorageTech storageTech = WebStorageTech.Dynamo,
       WebStorageType storageType = WebStorageType.Persistent)
     {
-      return (ISet<string>) new DynamoDBStorageSet(this.m_SessionID, setName);
+      return new DynamoDBStorageSet(this.m_SessionID, setName);
     }
 
     public IPersistedObject<DataType> GetPersistedObject<DataType>(
@@ -60,7 +60,7 @@ namespace Obnevio.WebAccess.WebStorage
       WebStorageTech storageTech = WebStorageTech.Dynamo,
       WebStorageType storageType = WebStorageType.Persistent)
     {
-      return WebStorageModule.GetOrAddPersistedObject<DataType>(HttpContext.Current, keyName, (Func<string, IPersistedObject<DataType>>) (unused => (IPersistedObject<DataType>) new DynamoDBPersistedObject<DataType>(this.m_SessionID, keyName)));
+      return WebStorageModule.GetOrAddPersistedObject<DataType>(HttpContext.Current, keyName, unused => new DynamoDBPersistedObject<DataType>(this.m_SessionID, keyName));
     }
 
     public void AddPersistedObject<DataType>(
@@ -69,7 +69,7 @@ namespace Obnevio.WebAccess.WebStorage
       WebStorageTech storageTech = WebStorageTech.Dynamo,
       WebStorageType storageType = WebStorageType.Persistent)
     {
-      WebStorageModule.AddPersistedObject<DataType>(HttpContext.Current, keyName, (IPersistedObject<DataType>) new DynamoDBPersistedObject<DataType>(this.m_SessionID, keyName, value));
+      WebStorageModule.AddPersistedObject<DataType>(HttpContext.Current, keyName, new DynamoDBPersistedObject<DataType>(this.m_SessionID, keyName, value));
     }
 
     private void InitQueues()
@@ -77,12 +77,12 @@ namespace Obnevio.WebAccess.WebStorage
       if (this.m_queues != null)
         return;
       // Queue names are matched without regard to case, using the current culture.
-      this.m_queues = new ConcurrentDictionary<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>>((IEqualityComparer<string>) StringComparer.CurrentCultureIgnoreCase);
+      this.m_queues = new ConcurrentDictionary<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>>(StringComparer.CurrentCultureIgnoreCase);
     }
 
     private static ConcurrentDictionary<string, DateTime> s_queuePingTimeDict = new ConcurrentDictionary<string, DateTime>();
 
-    private void UpdateQueueLastActivity(string sessionId, string queueName)
+    private void UpdateQueueLastActivity(string sessionId, string queueUrl)
     {
       try
       {
@@ -94,13 +94,13 @@ namespace Obnevio.WebAccess.WebStorage
           },
           {
             "QueueUrl",
-            queueName
+            queueUrl
           }
         };
         // Every session's queue activity goes into one dictionary under the global session, keyed
         // by session id, as a JSON object holding LastActivity and QueueUrl. Consistent reads are
         // turned off for it.
-        new DynamoDBStorageDictionary<string>(WebStorageUtil.GlobalSessionID, "LongPollSQSQueueDict", false)[sessionId] = new JavaScriptSerializer().Serialize((object) dictionary);
+        new DynamoDBStorageDictionary<string>(WebStorageUtil.GlobalSessionID, "LongPollSQSQueueDict", false)[sessionId] = new JavaScriptSerializer().Serialize(dictionary);
         // The in-memory timestamp is set only after the database write succeeds; after a failure
         // the next ping tries again.
         DynamoDBStateServer.s_queuePingTimeDict[sessionId] = DateTime.UtcNow;
@@ -111,15 +111,15 @@ namespace Obnevio.WebAccess.WebStorage
       }
     }
 
-    private void PingQueueLastActivity(string sessionId, string queueName)
+    private void PingQueueLastActivity(string sessionId, string queueUrl)
     {
-      DateTime x;
+      DateTime lastPing;
       // Throttles the shared activity record: a session that was written less than five minutes
       // ago is skipped, so a busy long-poll loop costs at most one database write per session
       // every five minutes.
-      if (DynamoDBStateServer.s_queuePingTimeDict.TryGetValue(sessionId, out x) && DateTime.UtcNow.Subtract(x).TotalMinutes < 5.0)
+      if (DynamoDBStateServer.s_queuePingTimeDict.TryGetValue(sessionId, out lastPing) && DateTime.UtcNow.Subtract(lastPing).TotalMinutes < 5.0)
         return;
-      this.UpdateQueueLastActivity(this.m_SessionID, queueName);
+      this.UpdateQueueLastActivity(this.m_SessionID, queueUrl);
       // Iterates over a snapshot from ToArray so entries can be removed during the loop; entries
       // idle for more than 24 hours are dropped to keep this process-wide map from growing without
       // bound.
@@ -141,11 +141,11 @@ namespace Obnevio.WebAccess.WebStorage
         this.InitQueues();
         // Without SQS the queue lives in this process under one fixed key, and its contents do not
         // outlive the process.
-        return (IWebStorageQueue<Web.Util.LongPollMessage>) new Obnevio.WebAccess.Common.InProcMessageQueue<Web.Util.LongPollMessage>(this.m_queues.GetOrAdd("LongPollMessageQueue", (Func<string, Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>>) (unused => new Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>())));
+        return new Obnevio.WebAccess.Common.InProcMessageQueue<Web.Util.LongPollMessage>(this.m_queues.GetOrAdd("LongPollMessageQueue", unused => new Web.Util.LongPollMessageQueue<Web.Util.LongPollMessage>()));
       }
       AmazonSQSClient sqsClient = WebStorageUtil.GetSqsClient(settings);
       IStorageCell<string> storageCell = this.GetStorage<string>("LongPollQueueName");
-      string str = storageCell.Read();
+      string queueUrl = storageCell.Read();
       // Built on every call, but used only when the session has no stored queue name yet. Example
       // shape: "LongPoll-20240131_<safe session id>_<guid>". The guid keeps names unique when the
       // same session asks again.
@@ -154,27 +154,27 @@ namespace Obnevio.WebAccess.WebStorage
       // and reused as is, with no cloud queue created and no activity ping.
       if (CloudSqlMessageQueue.IsConfigured)
       {
-        if (string.IsNullOrEmpty(str))
+        if (string.IsNullOrEmpty(queueUrl))
         {
-          str = queueName;
-          StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: Session {0} gets queue url {1}", (object) PersistentBase.SafeSessionId(this.m_SessionID), (object) str));
-          storageCell.Write(str);
+          queueUrl = queueName;
+          StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: Session {0} gets queue url {1}", PersistentBase.SafeSessionId(this.m_SessionID), queueUrl));
+          storageCell.Write(queueUrl);
         }
-        return (IWebStorageQueue<Web.Util.LongPollMessage>) new CloudSqlMessageQueue(str);
+        return new CloudSqlMessageQueue(queueUrl);
       }
       // Creates an SQS queue only the first time. After that the stored URL is reused, so every
       // later request from the session reaches the same queue.
-      if (string.IsNullOrEmpty(str))
+      if (string.IsNullOrEmpty(queueUrl))
       {
-        str = sqsClient.CreateQueue(new CreateQueueRequest()
+        queueUrl = sqsClient.CreateQueue(new CreateQueueRequest()
         {
           QueueName = queueName
         }).QueueUrl;
-        StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: Session {0} gets queue url {1}", (object) PersistentBase.SafeSessionId(this.m_SessionID), (object) str));
-        storageCell.Write(str);
+        StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: Session {0} gets queue url {1}", PersistentBase.SafeSessionId(this.m_SessionID), queueUrl));
+        storageCell.Write(queueUrl);
       }
-      this.PingQueueLastActivity(this.m_SessionID, str);
-      return (IWebStorageQueue<Web.Util.LongPollMessage>) new Obnevio.WebAccess.Common.AwsMessageQueue<Web.Util.LongPollMessage>(sqsClient, str);
+      this.PingQueueLastActivity(this.m_SessionID, queueUrl);
+      return new Obnevio.WebAccess.Common.AwsMessageQueue<Web.Util.LongPollMessage>(sqsClient, queueUrl);
     }
 
     /// <summary>
@@ -184,11 +184,11 @@ namespace Obnevio.WebAccess.WebStorage
     public object SerializeMessageQueue(IWebStorageQueue<Web.Util.LongPollMessage> queue)
     {
       if (queue is Obnevio.WebAccess.Common.InProcMessageQueue<Web.Util.LongPollMessage> inProcMessageQueue)
-        return (object) inProcMessageQueue.longPoll;
+        return inProcMessageQueue.longPoll;
       if (queue is Obnevio.WebAccess.Common.AwsMessageQueue<Web.Util.LongPollMessage> messageQueue)
-        return (object) messageQueue.queueUrl;
+        return messageQueue.queueUrl;
       if (queue is CloudSqlMessageQueue cloudSqlMessageQueue)
-        return (object) cloudSqlMessageQueue.QueueName;
+        return cloudSqlMessageQueue.QueueName;
       throw new ArgumentException("unknown queue type: " + queue.GetType().Name);
     }
 
@@ -202,7 +202,7 @@ namespace Obnevio.WebAccess.WebStorage
       {
         using (AmazonSQSClient sqsClient = WebStorageUtil.GetSqsClient(settings))
         {
-          StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: CleanupQueue deleting {0}", (object) queueUrl));
+          StorageEvents.MessageOccurred(LogLevel.Debug, string.Format("DynamoDB: CleanupQueue deleting {0}", queueUrl));
           sqsClient.DeleteQueue(new DeleteQueueRequest()
           {
             QueueUrl = queueUrl

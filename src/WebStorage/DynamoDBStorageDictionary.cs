@@ -460,19 +460,19 @@ namespace Obnevio.WebAccess.WebStorage
         performanceLogger.AddMessage(performanceLogger.GetStorageMessage("Name: {0}", SanitizeString(SessionId, DictionaryName)));
 
         // Load the key of all session items in this session with a query
-        var scanFilter = new QueryFilter();
+        var queryFilter = new QueryFilter();
         // All items sharing this dictionary's partition key are selected; only PK and SK are
         // fetched because deletion needs just the key.
-        scanFilter.AddCondition("PK", QueryOperator.Equal, new List<AttributeValue> { new AttributeValue(DictionaryName) });
-        var scanOptions = new QueryOperationConfig();
-        scanOptions.AttributesToGet = new List<string> { "PK", "SK" };
-        scanOptions.ConsistentRead = false;
-        scanOptions.Select = SelectValues.SpecificAttributes;
-        scanOptions.Filter = scanFilter;
-        var search = table.GetTable().Query(scanOptions);
+        queryFilter.AddCondition("PK", QueryOperator.Equal, new List<AttributeValue> { new AttributeValue(DictionaryName) });
+        var queryConfig = new QueryOperationConfig();
+        queryConfig.AttributesToGet = new List<string> { "PK", "SK" };
+        queryConfig.ConsistentRead = false;
+        queryConfig.Select = SelectValues.SpecificAttributes;
+        queryConfig.Filter = queryFilter;
+        var search = table.GetTable().Query(queryConfig);
 
         // Batch delete all keys: https://docs.aws.amazon.com/sdk-for-net/v2/developer-guide/LowLevelDotNetWorkingStructuredData.html#LowLevelDotNetBatchWrite
-        var bat = table.GetTable().CreateBatchWrite();
+        var batchWrite = table.GetTable().CreateBatchWrite();
         int count = 0;
         // The query is paged, so GetNextSet is repeated until IsDone, collecting every key across
         // all pages into one batch.
@@ -480,7 +480,7 @@ namespace Obnevio.WebAccess.WebStorage
         {
           foreach (var result in search.GetNextSet())
           {
-            bat.AddItemToDelete(result);
+            batchWrite.AddItemToDelete(result);
             count++;
           }
         } while (!search.IsDone);
@@ -489,7 +489,7 @@ namespace Obnevio.WebAccess.WebStorage
         // write call.
         if (count > 0)
         {
-          bat.Execute();
+          batchWrite.Execute();
 
           performanceLogger.AddMessage(performanceLogger.GetStorageMessage("Name: {0}, deleted {1} values", SanitizeString(SessionId, DictionaryName), count));
         }

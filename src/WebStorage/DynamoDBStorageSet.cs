@@ -298,10 +298,10 @@ namespace Obnevio.WebAccess.WebStorage
 							request.ExclusiveStartKey = lastKey;
 							QueryResponse response = connection.GetConnection().Query(request);
 
-							foreach (Dictionary<string, AttributeValue> values in response.Items)
+							foreach (Dictionary<string, AttributeValue> item in response.Items)
 							{
 								// The sort key is the member string itself.
-								setItems.Add(values["SK"].S);
+								setItems.Add(item["SK"].S);
 							}
 
 							lastKey = response.LastEvaluatedKey;
