@@ -126,7 +126,7 @@ namespace Obnevio.WebAccess.WebStorage
           // We do some cleaning here to remove "ancient" sessions.  If sessions have been expired for more than 2 hours,
           // they should have already been cleaned up for the current build, so this is cleaning up sessions
           // that were put into the table on an older WA release.
-          DocumentBatchWrite clusterBatch = table.GetTable().CreateBatchWrite();
+          DocumentBatchWrite deleteBatch = table.GetTable().CreateBatchWrite();
           int deleteCount = 0;
           int serializedSessionCount = 0;
 
@@ -174,7 +174,7 @@ namespace Obnevio.WebAccess.WebStorage
                   Document deleteDoc = new Document();
                   deleteDoc["SessionId"] = parsedSessionId;
                   deleteDoc["Application"] = WebStorageUtil.GetApplicationName();
-                  clusterBatch.AddItemToDelete(deleteDoc);
+                  deleteBatch.AddItemToDelete(deleteDoc);
 
                   deleteCount++;
                 }
@@ -191,7 +191,7 @@ namespace Obnevio.WebAccess.WebStorage
 
           // All queued deletes go out in one batch after the scan. When nothing qualified, the
           // batch is empty.
-          clusterBatch.Execute();
+          deleteBatch.Execute();
           perfLogger.AddMessage(perfLogger.GetStorageMessage("Retrieved {0} expired sessions ({1} serialized), removed {2} ancient sessions", sessionList.Count, serializedSessionCount, deleteCount));
         }
       }
@@ -235,15 +235,15 @@ namespace Obnevio.WebAccess.WebStorage
           updateDoc["Expires"] = item.Value;
 
           // Only updates the record if item.value > existing value
-          Expression expressionAttributeValues = new Expression();
+          Expression expiresCondition = new Expression();
           // The condition only ever moves Expires later, so an older ping that arrives after a
           // newer one is ignored. When Expires is missing the comparison fails, so a row without
           // it is never touched.
-          expressionAttributeValues.ExpressionStatement = "Expires < :val";
-          expressionAttributeValues.ExpressionAttributeValues[":val"] = item.Value;
+          expiresCondition.ExpressionStatement = "Expires < :val";
+          expiresCondition.ExpressionAttributeValues[":val"] = item.Value;
           UpdateItemOperationConfig updateConfig = new UpdateItemOperationConfig
           {
-            ConditionalExpression = expressionAttributeValues,
+            ConditionalExpression = expiresCondition,
             ReturnValues = ReturnValues.None
           };
 
@@ -256,8 +256,6 @@ namespace Obnevio.WebAccess.WebStorage
             Document deleteDoc = new Document();
             deleteDoc["SessionId"] = item.Key;
             deleteDoc["Application"] = WebStorageUtil.GetApplicationName();
-            DeleteItemOperationConfig deleteConfig = new DeleteItemOperationConfig();
-            deleteConfig.ReturnValues = ReturnValues.None;
             expiredTable.GetTable().DeleteItem(deleteDoc);
 
             // No longer need this session
@@ -629,8 +627,6 @@ namespace Obnevio.WebAccess.WebStorage
         Document deleteDoc = new Document();
         deleteDoc["SessionId"] = sessionId;
         deleteDoc["Application"] = WebStorageUtil.GetApplicationName();
-        DeleteItemOperationConfig deleteConfig = new DeleteItemOperationConfig();
-        deleteConfig.ReturnValues = ReturnValues.None;
         table.GetTable().DeleteItem(deleteDoc);
 
         SessionEndedInfo info;
@@ -752,8 +748,8 @@ namespace Obnevio.WebAccess.WebStorage
               sessionSerializer.SessionEnded(expiredSessionId);
 
               // Also remove from queue tables
-              DynamoDBLegacyStateServer oldMap = new DynamoDBLegacyStateServer(expiredSessionId);
-              oldMap.CleanupQueues();
+              DynamoDBLegacyStateServer stateServer = new DynamoDBLegacyStateServer(expiredSessionId);
+              stateServer.CleanupQueues();
             }
             catch (Exception e)
             {

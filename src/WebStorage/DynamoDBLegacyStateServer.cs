@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using System.Web;
 using System.Web.Configuration;
 
-using Microsoft.Win32.SafeHandles;
-using System.Runtime.InteropServices;
-using SafeFileHandle = Microsoft.Win32.SafeHandles.SafeFileHandle;
 using Web.Util;
 using Obnevio.WebAccess.Common;
 using Amazon.SQS;
@@ -47,9 +44,7 @@ namespace Obnevio.WebAccess.WebStorage
 
         public void SetStorage<DataType>(string cellName, DataType data, WebStorageTech storageTech = WebStorageTech.Dynamo, WebStorageType storageType = WebStorageType.Persistent)
         {
-            DynamoDBLegacyStorageCell<DataType> existingCell = new DynamoDBLegacyStorageCell<DataType>(m_SessionID, cellName);
-
-            existingCell.Write(data);
+            new DynamoDBLegacyStorageCell<DataType>(m_SessionID, cellName).Write(data);
         }
 
         public IDictionary<string, DataType> GetDictionary<DataType>(string dictName, bool enforceConsistentRead = true, WebStorageTech storageTech = WebStorageTech.Dynamo, WebStorageType storageType = WebStorageType.Persistent)

@@ -149,13 +149,13 @@ namespace Obnevio.WebAccess.WebStorage
     {
       try
       {
-        byte[] entry = Serialize(data);
+        byte[] newVal = Serialize(data);
 
         int oldLength = m_lastVal == null ? 0 : m_lastVal.Length;
 
         // A fresh instance with no prior Read always writes, because there is nothing to compare
         // against.
-        if (m_lastVal != null && !ArraysDiffer(m_lastVal, entry))
+        if (m_lastVal != null && !ArraysDiffer(m_lastVal, newVal))
         {
           StorageEvents.MessageOccurred(LogLevel.Debug, GetStorageMessage("No change ({0} b), not saving.", oldLength));
           return;
@@ -164,20 +164,20 @@ namespace Obnevio.WebAccess.WebStorage
         System.Collections.Generic.List<byte[]> valueChunks = new System.Collections.Generic.List<byte[]>();
         // A value below MAX_ITEM_SIZE is stored whole; otherwise it is cut into chunks of at most
         // MAX_ITEM_SIZE. For example, with a limit of 400, 1000 bytes split into 400, 400 and 200.
-        if (entry == null || entry.Length < MAX_ITEM_SIZE)
+        if (newVal == null || newVal.Length < MAX_ITEM_SIZE)
         {
-          valueChunks.Add(entry);
+          valueChunks.Add(newVal);
         }
         else
         {
           int index = 0;
-          while (index < entry.Length)
+          while (index < newVal.Length)
           {
-            byte[] newByteSet = new byte[Math.Min(entry.Length - index, MAX_ITEM_SIZE)];
-            Array.Copy(entry, index, newByteSet, 0, newByteSet.Length);
-            valueChunks.Add(newByteSet);
+            byte[] chunk = new byte[Math.Min(newVal.Length - index, MAX_ITEM_SIZE)];
+            Array.Copy(newVal, index, chunk, 0, chunk.Length);
+            valueChunks.Add(chunk);
 
-            index += newByteSet.Length;
+            index += chunk.Length;
           }
         }
 
@@ -226,7 +226,7 @@ namespace Obnevio.WebAccess.WebStorage
 
             // Updated only after every chunk has been written, so a failed write is retried in
             // full next time.
-            m_lastVal = entry;
+            m_lastVal = newVal;
             if (m_lastVal == null)
             {
               m_lastVal = new byte[0];

@@ -327,8 +327,7 @@ namespace Obnevio.WebAccess.WebStorage
               {
                 if (item.TryGetValue("ObjValue", out var val))
                 {
-                  var aItem = SerializationWrapper.Deserialize<DataType>(val.B);
-                  results.Add(aItem);
+                  results.Add(SerializationWrapper.Deserialize<DataType>(val.B));
                 }
                 else
                   results.Add(default(DataType));

@@ -1,4 +1,3 @@
-using Amazon.Auth.AccessControlPolicy.ActionIdentifiers;
 using Amazon.DynamoDBv2.DocumentModel;
 using Amazon.DynamoDBv2.Model;
 using System;
@@ -565,7 +564,7 @@ namespace Obnevio.WebAccess.WebStorage
               },
             };
 
-            List<string> valueEnum = new List<string>();
+            List<string> values = new List<string>();
             Dictionary<string, AttributeValue> lastKey = null;
             bool moreResults;
             do
@@ -573,16 +572,16 @@ namespace Obnevio.WebAccess.WebStorage
               request.ExclusiveStartKey = lastKey;
               QueryResponse response = connection.GetConnection().Query(request);
 
-              foreach (var valueFromDB in response.Items)
+              foreach (var item in response.Items)
               {
-                valueEnum.Add(valueFromDB["Value"].S);
+                values.Add(item["Value"].S);
               }
 
               lastKey = response.LastEvaluatedKey;
               moreResults = lastKey != null && lastKey.Count > 0;
             } while (moreResults);
 
-            return valueEnum;
+            return values;
           }
         }
       }
